@@ -1,0 +1,10 @@
+namespace BeastTribesFixesMod
+{
+    internal sealed class ConfigurationManagerAttributes
+    {
+        public bool? IsAdminOnly;
+        public int?  Order;
+
+        public bool? IsAdvanced;
+    }
+}
