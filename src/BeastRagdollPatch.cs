@@ -151,7 +151,7 @@ namespace BeastTribesFixesMod
                 }
             }
 
-            TailPhysics.BindToBundle(bundleInstance, variantKey);
+            TailPhysics.BindToBundle(bundleInstance, variantKey.Substring(0, variantKey.LastIndexOf('_')), variantKey[variantKey.Length - 1]);
 
             Log.LogInfo($"[BeastRagdollPatch] Mounted bundle '{variantKey}' on ragdoll: " +
                         $"{matched} bone pairs, {unmatched} unmatched bundle bones (ears/tail are OK to miss), " +
@@ -290,7 +290,7 @@ namespace BeastTribesFixesMod
                 }
             }
 
-            TailPhysics.Tick(BundleInstance, small: false);
+            TailPhysics.Tick(BundleInstance, flying: false);
         }
 
         private void OnDestroy()

@@ -81,6 +81,7 @@ namespace BeastTribesFixesMod
         {
             RaceAdmin.Tick();
             AdminSpeciesMenu.Tick();
+            SpeciesMenu.Tick();
         }
     }
 }

@@ -203,7 +203,7 @@ namespace BeastTribesFixesMod
         {
             for (int i = 0; i < items.Length; i++)
             {
-                string slot = group == "hair" ? (i == 0 ? "hair" : "beard") : "helmet";
+                string slot = group == "hair" ? (i == 0 ? "hair" : "beard") : group == "beard" ? "beard" : "helmet";
                 string id = host.GetInstanceID() + "/" + slot;
                 GameObject instance = items[i].Instance;
                 int instanceId = instance != null ? instance.GetInstanceID() : 0;

@@ -14,6 +14,7 @@ namespace BeastTribesFixesMod
         private static int _generation;
         private static string _character = "", _name = "", _draft = "", _saved = "";
         private static bool CanEdit => _selfService ? RaceAdmin.CanSelectOwnRace : RaceAdmin.CanAdmin;
+        internal static bool IsOpen => _open;
 
         internal static void Open(RaceAdmin.Result target, bool selfService = false)
         {

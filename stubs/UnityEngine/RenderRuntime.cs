@@ -1,0 +1,402 @@
+// Stand-in for UnityEngine (renderers, assets, UI, input), not the real library.
+// Animation, audio, rigidbody, camera, input, PlayerPrefs, fonts: plain data with small real behaviour.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+
+    public class AnimationClip : Object
+    {
+        private List<(string path, Type type, string property, AnimationCurve curve)> _curves =
+            new List<(string, Type, string, AnimationCurve)>();
+
+        public AnimationClip() { }
+
+        public float frameRate { get; set; } = 60f;
+        public bool empty => _curves.Count == 0;
+        // Muscle/root curves are bound to the Animator type, as in a humanoid clip.
+        public bool humanMotion => _curves.Exists(c => c.type == typeof(Animator));
+        public float length
+        {
+            get
+            {
+                float end = 0f;
+                foreach (var c in _curves)
+                    foreach (Keyframe k in c.curve.keys) end = Math.Max(end, k.time);
+                return end;
+            }
+        }
+
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            _curves.RemoveAll(c => c.path == relativePath && c.type == type && c.property == propertyName);
+            if (curve != null) _curves.Add((relativePath, type, propertyName, curve));
+        }
+
+        public void ClearCurves() => _curves.Clear();
+
+        protected internal override Object CloneAsset()
+        {
+            var c = (AnimationClip)base.CloneAsset();
+            c._curves = new List<(string, Type, string, AnimationCurve)>(_curves);
+            return c;
+        }
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
+        private AnimationClip[] _clips;
+
+        public RuntimeAnimatorController(params AnimationClip[] clips) { _clips = clips != null ? (AnimationClip[])clips.Clone() : Array.Empty<AnimationClip>(); }
+
+        public virtual AnimationClip[] animationClips => (AnimationClip[])_clips.Clone();
+
+        protected internal override Object CloneAsset()
+        {
+            var c = (RuntimeAnimatorController)base.CloneAsset();
+            c._clips = (AnimationClip[])_clips.Clone();
+            return c;
+        }
+    }
+
+    // Plays the base controller with some of its clips swapped.
+    public class AnimatorOverrideController : RuntimeAnimatorController
+    {
+        private Dictionary<AnimationClip, AnimationClip> _overrides = new Dictionary<AnimationClip, AnimationClip>();
+
+        public AnimatorOverrideController() { }
+        public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
+
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public int overridesCount => BaseClips().Length;
+
+        public AnimationClip this[AnimationClip original]
+        {
+            get => original != null && _overrides.TryGetValue(original, out AnimationClip c) ? c : null;
+            set { if (original != null) { if (value == null) _overrides.Remove(original); else _overrides[original] = value; } }
+        }
+
+        public AnimationClip this[string name]
+        {
+            get => this[Array.Find(BaseClips(), c => c != null && c.name == name)];
+            set => this[Array.Find(BaseClips(), c => c != null && c.name == name)] = value;
+        }
+
+        public override AnimationClip[] animationClips
+        {
+            get
+            {
+                AnimationClip[] clips = BaseClips();
+                for (int i = 0; i < clips.Length; i++) clips[i] = this[clips[i]] ?? clips[i];
+                return clips;
+            }
+        }
+
+        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
+        {
+            if (overrides == null) throw new ArgumentNullException(nameof(overrides));
+            overrides.Clear();
+            foreach (AnimationClip c in BaseClips())
+                if (c != null) overrides.Add(new KeyValuePair<AnimationClip, AnimationClip>(c, this[c]));
+        }
+
+        public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overrides)
+        {
+            if (overrides == null) throw new ArgumentNullException(nameof(overrides));
+            foreach (var kv in overrides) this[kv.Key] = kv.Value;
+        }
+
+        private AnimationClip[] BaseClips() =>
+            runtimeAnimatorController != null ? runtimeAnimatorController.animationClips : Array.Empty<AnimationClip>();
+
+        protected internal override Object CloneAsset()
+        {
+            var c = (AnimatorOverrideController)base.CloneAsset();
+            c._overrides = new Dictionary<AnimationClip, AnimationClip>(_overrides);
+            return c;
+        }
+    }
+
+    // Stores its parameters (by name hash); Update consumes triggers and advances its clock.
+    public class Animator : Behaviour
+    {
+        private sealed class State
+        {
+            public readonly Dictionary<int, object> Values = new Dictionary<int, object>();
+            public readonly HashSet<int> Triggers = new HashSet<int>();
+        }
+        private State _state;
+        private int _stateOwner;
+
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
+        public float speed { get; set; } = 1f;
+        public bool applyRootMotion { get; set; }
+        public float playbackTime { get; private set; }
+
+        // A copy made by Instantiate starts with fresh parameters, as in Unity.
+        private State Params
+        {
+            get
+            {
+                if (_state == null || _stateOwner != GetInstanceID()) { _state = new State(); _stateOwner = GetInstanceID(); }
+                return _state;
+            }
+        }
+
+        public static int StringToHash(string name)
+        {
+            unchecked
+            {
+                uint h = 2166136261;
+                foreach (char ch in name ?? "") { h ^= ch; h *= 16777619; }
+                return (int)h;
+            }
+        }
+
+        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
+        public void SetBool(int id, bool value) => Params.Values[id] = value;
+        public bool GetBool(string name) => GetBool(StringToHash(name));
+        public bool GetBool(int id) => Params.Values.TryGetValue(id, out object v) && v is bool b && b;
+        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
+        public void SetFloat(int id, float value) => Params.Values[id] = value;
+        public float GetFloat(string name) => GetFloat(StringToHash(name));
+        public float GetFloat(int id) => Params.Values.TryGetValue(id, out object v) && v is float f ? f : 0f;
+        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
+        public void SetInteger(int id, int value) => Params.Values[id] = value;
+        public int GetInteger(string name) => GetInteger(StringToHash(name));
+        public int GetInteger(int id) => Params.Values.TryGetValue(id, out object v) && v is int i ? i : 0;
+        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
+        public void SetTrigger(int id) => Params.Triggers.Add(id);
+        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
+        public void ResetTrigger(int id) => Params.Triggers.Remove(id);
+        public bool IsTriggerSet(string name) => Params.Triggers.Contains(StringToHash(name));
+
+        public void Rebind()
+        {
+            _state = new State();
+            _stateOwner = GetInstanceID();
+            playbackTime = 0f;
+        }
+
+        public void Update(float deltaTime)
+        {
+            Params.Triggers.Clear();
+            playbackTime += deltaTime * speed;
+        }
+    }
+
+    public class AudioClip : Object
+    {
+        private AudioClip() { }
+
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+        {
+            if (lengthSamples < 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("Invalid AudioClip description.");
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+        }
+    }
+
+    // No sound: tracks what would be playing by Time.time and the clip length.
+    public class AudioSource : Behaviour
+    {
+        private float _startTime = float.NegativeInfinity, _oneShotEnd = float.NegativeInfinity;
+        private bool _playing;
+
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool mute { get; set; }
+        public bool playOnAwake { get; set; } = true;
+
+        public bool isPlaying
+        {
+            get
+            {
+                if (!enabled || !gameObject.activeInHierarchy) return false;
+                if (Time.time < _oneShotEnd) return true;
+                if (!_playing || clip == null) return false;
+                return loop || (Time.time - _startTime) * Math.Abs(pitch) < clip.length;
+            }
+        }
+
+        public void Play()
+        {
+            if (!enabled || !gameObject.activeInHierarchy) return;
+            _playing = true;
+            _startTime = Time.time;
+        }
+
+        public void Stop() { _playing = false; _oneShotEnd = float.NegativeInfinity; }
+
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip == null || !enabled || !gameObject.activeInHierarchy) return;
+            float p = Math.Abs(pitch);
+            if (p > 0f) _oneShotEnd = Math.Max(_oneShotEnd, Time.time + clip.length / p);
+        }
+    }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public bool useGravity { get; set; } = true;
+        public bool isKinematic { get; set; }
+        public float mass { get; set; } = 1f;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+            if (width <= 0 || height <= 0) throw new ArgumentException("Invalid screen size.");
+            Screen.width = width;
+            Screen.height = height;
+        }
+    }
+
+    public class Camera : Behaviour
+    {
+        public delegate void CameraCallback(Camera cam);
+
+        public static CameraCallback onPreRender;
+
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public RenderTexture targetTexture { get; set; }
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public int scaledPixelWidth => pixelWidth;
+        public int scaledPixelHeight => pixelHeight;
+        public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
+
+        // Enabled cameras in active scene objects, oldest first.
+        public static Camera[] allCameras
+        {
+            get
+            {
+                var list = new List<Camera>();
+                foreach (Camera c in Resources.FindObjectsOfTypeAll<Camera>())
+                    if (c != null && c.enabled && c.gameObject.activeInHierarchy) list.Add(c);
+                return list.ToArray();
+            }
+        }
+
+        public static Camera main
+        {
+            get { Camera[] all = allCameras; return all.Length > 0 ? all[0] : null; }
+        }
+
+        // Called by the frame loop after LateUpdate, once per rendering camera.
+        internal static void FireOnPreRender()
+        {
+            CameraCallback callback = onPreRender;
+            if (callback == null) return;
+            foreach (Camera cam in allCameras)
+            {
+                foreach (CameraCallback handler in callback.GetInvocationList())
+                {
+                    try { handler(cam); }
+                    catch (Exception e) { Console.Error.WriteLine(e); }
+                }
+            }
+        }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Delete = 127,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        KeypadEnter = 271,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2,
+    }
+
+    // Keys are set by the host between frames; GetKeyDown/GetKeyUp hold for the frame after the change.
+    public static class Input
+    {
+        private static readonly Dictionary<KeyCode, (bool down, int downFrame, int upFrame)> s_keys =
+            new Dictionary<KeyCode, (bool, int, int)>();
+
+        public static void SetKey(KeyCode key, bool down)
+        {
+            lock (s_keys)
+            {
+                s_keys.TryGetValue(key, out var k);
+                if (!s_keys.ContainsKey(key)) k = (false, int.MinValue, int.MinValue);
+                if (k.down == down) return;
+                if (down) k = (true, Time.frameCount, k.upFrame);
+                else k = (false, k.downFrame, Time.frameCount);
+                s_keys[key] = k;
+            }
+        }
+
+        public static bool GetKey(KeyCode key)
+        {
+            lock (s_keys) return s_keys.TryGetValue(key, out var k) && k.down;
+        }
+
+        public static bool GetKeyDown(KeyCode key)
+        {
+            lock (s_keys) return s_keys.TryGetValue(key, out var k) && k.downFrame != int.MinValue && k.downFrame + 1 == Time.frameCount;
+        }
+
+        public static bool GetKeyUp(KeyCode key)
+        {
+            lock (s_keys) return s_keys.TryGetValue(key, out var k) && k.upFrame != int.MinValue && k.upFrame + 1 == Time.frameCount;
+        }
+
+        public static bool anyKey
+        {
+            get { lock (s_keys) { foreach (var k in s_keys.Values) if (k.down) return true; return false; } }
+        }
+    }
+
+    // In memory only.
+    public static class PlayerPrefs
+    {
+        private static readonly Dictionary<string, object> s_values = new Dictionary<string, object>();
+
+        public static bool HasKey(string key) { lock (s_values) return s_values.ContainsKey(key); }
+        public static void DeleteKey(string key) { lock (s_values) s_values.Remove(key); }
+        public static void DeleteAll() { lock (s_values) s_values.Clear(); }
+        public static void SetString(string key, string value) { lock (s_values) s_values[key] = value; }
+        public static string GetString(string key) => GetString(key, "");
+        public static string GetString(string key, string defaultValue)
+        {
+            lock (s_values) return s_values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
+        }
+        public static void SetInt(string key, int value) { lock (s_values) s_values[key] = value; }
+        public static int GetInt(string key, int defaultValue = 0)
+        {
+            lock (s_values) return s_values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
+        }
+    }
+
+    public class Font : Object
+    {
+        public Font() { }
+        public Font(string name) { this.name = name; }
+    }
+}
