@@ -1,5 +1,5 @@
 // The start: does the host's part for the mod, as BepInEx and Valheim would.
-// Usage: BeastTribes.Example --save DIR --name NAME [--server | --connect 127.0.0.1:PORT --id ID] [--port PORT]
+// Usage: BeastTribes.Example --save DIR --name NAME [--server | --connect HOST:PORT --id ID] [--port PORT]
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -46,8 +46,13 @@ internal static class Program
         PlayerProfile profile = FejdStartup.StartedProfile;
         if (profile == null) return 1;
 
-        // The world: a listen server with the local player.
+        // The world: a listen server with the local player, or a client of one.
+        string connect = Arg(args, "--connect", null);
+        int port = int.Parse(Arg(args, "--port", "2456"));
+        if (connect == null) ZNet.SetServer(port);
+        else ZNet.SetServerHost(connect.Split(':')[0], int.Parse(connect.Split(':')[1]), Arg(args, "--id", name));
         Game.StartWorld(profile);
+        if (!ZNet.instance.enabled) return 1;
         System.Console.WriteLine($"[Example] '{profile.GetName()}' entered the world.");
 
         var lines = new ConcurrentQueue<string>();

@@ -108,16 +108,10 @@ namespace Jotunn.Managers
 
     public class SynchronizationManager
     {
-        private bool _adminFromServer;
-
         public static SynchronizationManager Instance { get; } = new SynchronizationManager();
 
-        // True on the server; on a client whatever the server last said about this client.
-        public bool PlayerIsAdmin => ZNet.instance != null && (ZNet.instance.IsServer() || _adminFromServer);
-
-        public void SetAdminFromServer(bool isAdmin)
-        {
-            _adminFromServer = isAdmin;
-        }
+        // True on the server; on a client whatever the server last said about this client (sent at the handshake
+        // and whenever the server's admin list changes).
+        public bool PlayerIsAdmin => ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost();
     }
 }

@@ -38,6 +38,34 @@ namespace UnityEngine
 
         public void ClearCurves() => _curves.Clear();
 
+        // Writes the Transform curves ("localPosition.x", "localRotation.z", "localScale.y") at the given time onto
+        // the bones under go; humanoid (Animator-bound) curves have no bones to move here.
+        public void SampleAnimation(GameObject go, float time)
+        {
+            foreach (var c in _curves)
+            {
+                Transform t = c.type != typeof(Transform) ? null : c.path.Length == 0 ? go.transform : go.transform.Find(c.path);
+                int axis = "xyzw".IndexOf(c.property[c.property.Length - 1]);
+                if (t == null || axis < 0) continue;
+                float value = c.curve.Evaluate(time);
+                if (c.property.StartsWith("localRotation.", StringComparison.Ordinal))
+                {
+                    Quaternion q = t.localRotation;
+                    float[] f = { q.x, q.y, q.z, q.w };
+                    f[axis] = value;
+                    float n = Mathf.Sqrt(f[0] * f[0] + f[1] * f[1] + f[2] * f[2] + f[3] * f[3]);
+                    if (n > 0f) t.localRotation = new Quaternion(f[0] / n, f[1] / n, f[2] / n, f[3] / n);
+                }
+                else if (axis < 3)
+                {
+                    bool scale = c.property.StartsWith("localScale.", StringComparison.Ordinal);
+                    Vector3 v = scale ? t.localScale : t.localPosition;
+                    v[axis] = value;
+                    if (scale) t.localScale = v; else t.localPosition = v;
+                }
+            }
+        }
+
         protected internal override Object CloneAsset()
         {
             var c = (AnimationClip)base.CloneAsset();
@@ -120,7 +148,8 @@ namespace UnityEngine
         }
     }
 
-    // Stores its parameters (by name hash); Update consumes triggers and advances its clock.
+    // Stores its parameters (by name hash); Update consumes triggers, advances its clock and plays its
+    // controller's clips (looped) onto the bones below it.
     public class Animator : Behaviour
     {
         private sealed class State
@@ -186,6 +215,9 @@ namespace UnityEngine
         {
             Params.Triggers.Clear();
             playbackTime += deltaTime * speed;
+            if (runtimeAnimatorController != null)
+                foreach (AnimationClip clip in runtimeAnimatorController.animationClips)
+                    if (clip != null) clip.SampleAnimation(gameObject, clip.length > 0f ? playbackTime % clip.length : 0f);
         }
     }
 

@@ -88,6 +88,47 @@ public class ZDO
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
 
+    // Replication: the revision and every value, as the owner has them; Deserialize replaces this copy's values.
+    public void Serialize(ZPackage pkg)
+    {
+        pkg.Write(DataRevision);
+        Save(pkg, m_floats, pkg.Write);
+        Save(pkg, m_ints, pkg.Write);
+        Save(pkg, m_longs, pkg.Write);
+        Save(pkg, m_strings, pkg.Write);
+        Save(pkg, m_quats, pkg.Write);
+    }
+
+    public void Deserialize(ZPackage pkg)
+    {
+        DataRevision = pkg.ReadUInt();
+        Load(pkg, m_floats, pkg.ReadSingle);
+        Load(pkg, m_ints, pkg.ReadInt);
+        Load(pkg, m_longs, pkg.ReadLong);
+        Load(pkg, m_strings, pkg.ReadString);
+        Load(pkg, m_quats, pkg.ReadQuaternion);
+    }
+
+    private static void Save<T>(ZPackage pkg, Dictionary<int, T> map, Action<T> write)
+    {
+        pkg.Write(map.Count);
+        foreach (KeyValuePair<int, T> pair in map)
+        {
+            pkg.Write(pair.Key);
+            write(pair.Value);
+        }
+    }
+
+    private static void Load<T>(ZPackage pkg, Dictionary<int, T> map, Func<T> read)
+    {
+        map.Clear();
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            int key = pkg.ReadInt();
+            map[key] = read();
+        }
+    }
+
     public override string ToString() => "ZDO " + m_uid;
 }
 

@@ -192,8 +192,6 @@ public class Player : Humanoid
         m_visEquipment?.SetModel(index);
     }
 
-    public int GetPlayerModel() => m_modelIndex;
-
     public override void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
     {
         if (visEq == null)

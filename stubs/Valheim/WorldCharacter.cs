@@ -7,7 +7,7 @@ using UnityEngine;
 public static class World
 {
     public const float GroundHeight = 0f;
-    public const float Gravity = 20f;
+    public const float Gravity = 9.81f;   // Unity's default gravity
     public static float WaterLevel = -10000f;   // host hook: e.g. World.WaterLevel = 3f floods the ground
 
     public static float GetGroundHeight(Vector3 position) => GroundHeight;
@@ -101,7 +101,7 @@ public class Character : MonoBehaviour
     public float m_turnSpeed = 300f;
     public float m_runTurnSpeed = 300f;
     public float m_airControl = 0.1f;
-    public float m_jumpForce = 8f;
+    public float m_jumpForce = 5.6f;   // about 1.6 m high
     public float m_jumpStaminaUsage = 10f;
     public float m_swimDepth = 1.5f;
     public float m_swimSpeed = 2f;
@@ -281,7 +281,8 @@ public class Character : MonoBehaviour
             return;
         m_waterLevel = GetLiquidLevel();
         Vector3 pos = transform.position;
-        if (InWater() && pos.y < m_waterLevel - m_swimDepth + 0.05f)
+        // A swimmer stays afloat within 1 m of its swim depth (the body lags when the depth changes).
+        if (InWater() && pos.y < m_waterLevel - m_swimDepth + (IsSwimming() ? 1f : 0.05f))
             m_swimTimer = 0f;
         else
             m_swimTimer += dt;

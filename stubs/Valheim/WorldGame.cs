@@ -8,12 +8,13 @@ public class Game : MonoBehaviour
     public PlayerProfile m_playerProfile;
     public float m_respawnTimer = -1f;
 
-    // Host hook: enters the world with this character (a local server, the camera, the HUD, the player).
+    // Host hook: enters the world with this character (the session as ZNet.SetServer/SetServerHost chose, the camera,
+    // the HUD, the player).
     public static Game StartWorld(PlayerProfile profile)
     {
         ObjectDB.Ensure();
         if (ZNet.instance == null)
-            ZNet.StartServer();
+            new GameObject("_ZNet").AddComponent<ZNet>();
         var go = new GameObject("_GameMain");
         Game game = go.AddComponent<Game>();
         game.m_playerProfile = profile;
@@ -35,7 +36,10 @@ public class Game : MonoBehaviour
         if (Player.m_localPlayer != null)
             DestroyImmediate(Player.m_localPlayer.gameObject);
         if (ZNet.instance != null)
+        {
             ZNet.instance.SetLocalPlayer(null, ZDOID.None);
+            DestroyImmediate(ZNet.instance.gameObject);
+        }
         if (GameCamera.instance != null)
             DestroyImmediate(GameCamera.instance.gameObject);
         if (Hud.instance != null)
