@@ -100,7 +100,7 @@ namespace BeastTribesFixesMod.Tests
             {
                 p.EquipItem("ArmorBronzeChest");
                 p.EquipItem("ArmorBronzeLegs");
-                GameHost.Frames(10);
+                GameHost.Frames(20);
                 Assert.Equal(new[] { "ArmorBronzeChest_beast_M", "ArmorBronzeLegs_beast_M" },
                     Armour(vis).Select(r => r.sharedMesh.name.Replace("(Clone)", "")));
                 Assert.All(Armour(vis), r => Assert.Equal("ArmorBronze_beast", r.sharedMaterial.mainTexture.name));

@@ -243,6 +243,12 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
+    // The game's own sound clips, which mods find by name.
+    public List<AudioClip> m_sounds = new List<AudioClip>
+    {
+        AudioClip.Create("Flap_Wing12", 22050, 1, 44100, false),
+        AudioClip.Create("Wind_BlowingLoop3", 88200, 1, 44100, false)
+    };
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
     private int m_indexedCount = -1;
 
