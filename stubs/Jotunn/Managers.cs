@@ -13,7 +13,6 @@ namespace Jotunn.Configs
         public string Name { get; set; }
         public string Description { get; set; }
         public Sprite Icon { get; set; }
-        public float IncreaseStep { get; set; } = 1f;
 
         // The skill's number in the game: derived from the identifier so it is the same on every machine.
         public Skills.SkillType UniqueID => (Skills.SkillType)Math.Abs(Identifier.GetStableHashCode());

@@ -82,14 +82,6 @@ namespace UnityEngine
         }
         internal virtual void DestroyNow() => m_destroyed = true;
 
-        // Keeps the root of the target alive across SceneManager.LoadScene.
-        public static void DontDestroyOnLoad(Object target)
-        {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go is not null)
-                go.transform.root.gameObject.m_dontDestroy = true;
-        }
-
         public static T Instantiate<T>(T original) where T : Object
         {
             if (!Alive(original))
@@ -113,16 +105,6 @@ namespace UnityEngine
                 return Instantiate(original);
             var map = Cloner.CloneTree(Cloner.SourceRoot(original), out GameObject root);
             Cloner.Attach(root.transform, parent);
-            return Cloner.Finish<T>(original, map, root);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            if (!Alive(original) || !(original is GameObject || original is Component))
-                return Instantiate(original);
-            var map = Cloner.CloneTree(Cloner.SourceRoot(original), out GameObject root);
-            root.transform.m_localPosition = position;
-            root.transform.m_localRotation = rotation;
             return Cloner.Finish<T>(original, map, root);
         }
 
@@ -151,11 +133,8 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -186,8 +165,6 @@ namespace UnityEngine
                 (this as MonoBehaviour)?.Sync();
             }
         }
-
-        public bool isActiveAndEnabled => m_enabled && m_gameObject is not null && m_gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -261,8 +238,6 @@ namespace UnityEngine
             return true;
         }
 
-        public void Invoke(string methodName, float time) => AddTimer(methodName, time, -1f);
-
         public void InvokeRepeating(string methodName, float time, float repeatRate)
         {
             if (repeatRate <= 0.00001f)
@@ -276,9 +251,6 @@ namespace UnityEngine
         }
 
         public void CancelInvoke() => m_timers?.Clear();
-        public void CancelInvoke(string methodName) => m_timers?.RemoveAll(t => t.Method == methodName);
-        public bool IsInvoking() => m_timers != null && m_timers.Count > 0;
-        public bool IsInvoking(string methodName) => m_timers != null && m_timers.Exists(t => t.Method == methodName);
 
         // Fires the due Invoke/InvokeRepeating timers (while the GameObject is active).
         internal void RunTimers()
@@ -323,7 +295,7 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();   // [0] is the Transform
         internal Transform m_transform;
         internal bool m_activeSelf = true;
-        internal bool m_asset, m_dontDestroy;
+        internal bool m_asset;
 
         public GameObject() : this("New Game Object")
         {
@@ -345,8 +317,6 @@ namespace UnityEngine
                         AddComponent(t);
         }
 
-        internal static GameObject[] LiveObjects() => new List<GameObject>(s_live).ToArray();
-
         public Transform transform => m_transform;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && !m_asset
@@ -354,9 +324,6 @@ namespace UnityEngine
 
         // activeSelf up the chain, ignoring the prefab flag (what GetComponent(s)InChildren filters on).
         internal bool ActiveChain => m_activeSelf && (m_transform.m_parent is null || m_transform.m_parent.m_gameObject.ActiveChain);
-
-        // Prefab asset: never active in hierarchy, gets no messages, survives scene teardown.
-        internal bool IsAsset => m_asset || (m_transform.m_parent is not null && m_transform.m_parent.m_gameObject.IsAsset);
 
         internal void MarkAsset()
         {
@@ -460,14 +427,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components)
-                if (type.IsInstanceOfType(c))
-                    return c;
-            return null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -499,16 +458,6 @@ namespace UnityEngine
             if (includeInactive || ActiveChain)
                 Walk(this);
             return list.ToArray();
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            if (!includeInactive && !ActiveChain)
-                return default;
-            for (Transform t = m_transform; t is not null; t = t.m_parent)
-                if (t.m_gameObject.GetComponent<T>() is T found)
-                    return found;
-            return default;
         }
 
         // Destroys the whole hierarchy: OnDisable, then OnDestroy, each in hierarchy order.
@@ -619,25 +568,8 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
-
+    // The mod imports UnityEngine.SceneManagement but uses none of its types; this keeps the namespace present.
     public static class SceneManager
     {
-        static Scene s_active = new Scene { name = "start" };
-
-        public static Scene GetActiveScene() => s_active;
-
-        // Switches the active scene: every scene root (not prefab assets, not DontDestroyOnLoad) is destroyed
-        // at the end of the frame.
-        public static void LoadScene(string sceneName)
-        {
-            s_active = new Scene { name = sceneName };
-            foreach (GameObject go in GameObject.LiveObjects())
-                if (go.transform.m_parent is null && !go.IsAsset && !go.m_dontDestroy)
-                    Object.Destroy(go);
-        }
     }
 }

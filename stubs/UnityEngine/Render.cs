@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShaderPropertyType { Color, Texture }
 }
 
 namespace UnityEngine
@@ -17,14 +17,11 @@ namespace UnityEngine
         // Arrays are replaced, never changed in place: a component copy (Instantiate) may share them.
         private Material[] _materials = Array.Empty<Material>();
         private MaterialPropertyBlock _block;
-        private Material[] _instanced;
-        private int _instancedBy;
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public Material sharedMaterial
         {
@@ -43,37 +40,6 @@ namespace UnityEngine
             set => _materials = value != null ? (Material[])value.Clone() : Array.Empty<Material>();
         }
 
-        // Like Unity: the first read gives this renderer its own copies of the shared materials.
-        public Material material
-        {
-            get { Material[] m = materials; return m.Length > 0 ? m[0] : null; }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                bool mine = _instanced != null && _instancedBy == GetInstanceID();
-                Material[] m = (Material[])_materials.Clone();
-                bool changed = false;
-                for (int i = 0; i < m.Length; i++)
-                {
-                    if (m[i] == null || (mine && Array.IndexOf(_instanced, m[i]) >= 0)) continue;
-                    m[i] = new Material(m[i]) { name = m[i].name + " (Instance)" };
-                    changed = true;
-                }
-                if (changed)
-                {
-                    _materials = m;
-                    _instanced = (Material[])m.Clone();
-                    _instancedBy = GetInstanceID();
-                }
-                return (Material[])_materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
             properties.Clear();
@@ -87,8 +53,6 @@ namespace UnityEngine
             copy.CopyFrom(properties);
             _block = copy;
         }
-
-        public bool HasPropertyBlock() => _block != null;
 
         // World AABB of the local bounds seen through BoundsMatrix.
         public Bounds bounds
@@ -118,7 +82,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class MeshRenderer : Renderer
@@ -217,7 +180,6 @@ namespace UnityEngine
         public Mesh() { }
 
         public Bounds bounds { get; set; }
-        public bool isReadable => true;
         public int vertexCount => _vertices.Length;
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = Copy(value); }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = Copy(value); }
@@ -368,7 +330,6 @@ namespace UnityEngine
         public int GetPropertyCount() => _props.Count;
         public string GetPropertyName(int propertyIndex) => _props[propertyIndex].name;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => _props[propertyIndex].type;
-        public int FindPropertyIndex(string propertyName) => _props.FindIndex(p => p.name == propertyName);
         internal bool Declares(string property) => _props.Exists(p => p.name == property);
         internal IEnumerable<string> TextureProperties()
         {
@@ -407,8 +368,6 @@ namespace UnityEngine
             set => _renderQueue = value;
         }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public string[] shaderKeywords => new List<string>(_keywords).ToArray();
 
         // The shader's declared properties, plus any value this material was given.
         public bool HasProperty(string name) =>
@@ -422,15 +381,8 @@ namespace UnityEngine
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : default;
         public Color GetColor(int nameID) => GetColor(Shader.IDToName(nameID));
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IDToName(nameID), value);
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IDToName(nameID));
-        public void SetFloat(string name, float value) => _floats[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IDToName(nameID), value);
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
@@ -467,18 +419,6 @@ namespace UnityEngine
         public bool isEmpty => _colors.Count == 0 && _floats.Count == 0 && _textures.Count == 0;
         public void Clear() { _colors.Clear(); _floats.Clear(); _textures.Clear(); }
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out Color c) ? c : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetFloat(int nameID, float value) => _floats[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float f) ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out Texture t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public bool HasColor(int nameID) => _colors.ContainsKey(nameID);
 
         internal void CopyFrom(MaterialPropertyBlock o)
         {

@@ -5,8 +5,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum AnimatorCullingMode { AlwaysAnimate }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
 
     public class AnimationClip : Object
     {
@@ -15,7 +15,6 @@ namespace UnityEngine
 
         public AnimationClip() { }
 
-        public float frameRate { get; set; } = 60f;
         public bool empty => _curves.Count == 0;
         // Muscle/root curves are bound to the Animator type, as in a humanoid clip.
         public bool humanMotion => _curves.Exists(c => c.type == typeof(Animator));
@@ -35,8 +34,6 @@ namespace UnityEngine
             _curves.RemoveAll(c => c.path == relativePath && c.type == type && c.property == propertyName);
             if (curve != null) _curves.Add((relativePath, type, propertyName, curve));
         }
-
-        public void ClearCurves() => _curves.Clear();
 
         // Writes the Transform curves ("localPosition.x", "localRotation.z", "localScale.y") at the given time onto
         // the bones under go; humanoid (Animator-bound) curves have no bones to move here.
@@ -99,18 +96,11 @@ namespace UnityEngine
         public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public int overridesCount => BaseClips().Length;
 
         public AnimationClip this[AnimationClip original]
         {
             get => original != null && _overrides.TryGetValue(original, out AnimationClip c) ? c : null;
             set { if (original != null) { if (value == null) _overrides.Remove(original); else _overrides[original] = value; } }
-        }
-
-        public AnimationClip this[string name]
-        {
-            get => this[Array.Find(BaseClips(), c => c != null && c.name == name)];
-            set => this[Array.Find(BaseClips(), c => c != null && c.name == name)] = value;
         }
 
         public override AnimationClip[] animationClips
@@ -163,7 +153,6 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         public float playbackTime { get; private set; }
 
         // A copy made by Instantiate starts with fresh parameters, as in Unity.
@@ -188,21 +177,10 @@ namespace UnityEngine
 
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Params.Values[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => Params.Values.TryGetValue(id, out object v) && v is bool b && b;
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => Params.Values[id] = value;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => Params.Values.TryGetValue(id, out object v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) => Params.Values[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => Params.Values.TryGetValue(id, out object v) && v is int i ? i : 0;
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => Params.Triggers.Add(id);
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => Params.Triggers.Remove(id);
-        public bool IsTriggerSet(string name) => Params.Triggers.Contains(StringToHash(name));
 
         public void Rebind()
         {
@@ -247,7 +225,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
 
         public bool isPlaying
@@ -268,8 +245,6 @@ namespace UnityEngine
             _startTime = Time.time;
         }
 
-        public void Stop() { _playing = false; _oneShotEnd = float.NegativeInfinity; }
-
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -282,25 +257,12 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
-        public float mass { get; set; } = 1f;
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            if (width <= 0 || height <= 0) throw new ArgumentException("Invalid screen size.");
-            Screen.width = width;
-            Screen.height = height;
-        }
     }
 
     public class Camera : Behaviour
@@ -310,14 +272,9 @@ namespace UnityEngine
         public static CameraCallback onPreRender;
 
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public int scaledPixelWidth => pixelWidth;
         public int scaledPixelHeight => pixelHeight;
-        public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
 
         // Enabled cameras in active scene objects, oldest first.
         public static Camera[] allCameras
@@ -329,11 +286,6 @@ namespace UnityEngine
                     if (c != null && c.enabled && c.gameObject.activeInHierarchy) list.Add(c);
                 return list.ToArray();
             }
-        }
-
-        public static Camera main
-        {
-            get { Camera[] all = allCameras; return all.Length > 0 ? all[0] : null; }
         }
 
         // Called by the frame loop after LateUpdate, once per rendering camera.
@@ -398,11 +350,6 @@ namespace UnityEngine
         {
             lock (s_keys) return s_keys.TryGetValue(key, out var k) && k.upFrame != int.MinValue && k.upFrame + 1 == Time.frameCount;
         }
-
-        public static bool anyKey
-        {
-            get { lock (s_keys) { foreach (var k in s_keys.Values) if (k.down) return true; return false; } }
-        }
     }
 
     // In memory only.
@@ -410,19 +357,9 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, object> s_values = new Dictionary<string, object>();
 
-        public static bool HasKey(string key) { lock (s_values) return s_values.ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (s_values) s_values.Remove(key); }
-        public static void DeleteAll() { lock (s_values) s_values.Clear(); }
-        public static void SetString(string key, string value) { lock (s_values) s_values[key] = value; }
-        public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue)
         {
             lock (s_values) return s_values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-        }
-        public static void SetInt(string key, int value) { lock (s_values) s_values[key] = value; }
-        public static int GetInt(string key, int defaultValue = 0)
-        {
-            lock (s_values) return s_values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
         }
     }
 

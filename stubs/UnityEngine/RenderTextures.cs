@@ -9,10 +9,10 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, DXT1 = 10, DXT5 = 12 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, DXT1 = 10 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
 
     public class Texture : Object
     {
@@ -23,7 +23,6 @@ namespace UnityEngine
         public virtual int height => _height;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public virtual bool isReadable => true;
 
         internal void Allocate(int w, int h)
         {
@@ -71,14 +70,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
         public int mipmapCount { get; private set; }
-        public override bool isReadable => _readable;
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            if (_width == 0 || _height == 0) return default;
-            return _pixels[Wrap(y, _height) * _width + Wrap(x, _width)];
-        }
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -151,7 +142,6 @@ namespace UnityEngine
     {
         private static readonly List<RenderTexture> s_free = new List<RenderTexture>();
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             Allocate(width, height);
@@ -162,9 +152,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; }
         public RenderTextureFormat format { get; }
-
-        public bool Create() => true;
-        public void Release() => Array.Clear(_pixels);
 
         // Temporaries are pooled: a released one of the same description is handed out again.
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)

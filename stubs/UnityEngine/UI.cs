@@ -14,9 +14,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { if (call != null) _calls.Add(call); }
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
-        public int listenerCount => _calls.Count;
 
         public void Invoke()
         {
@@ -29,9 +26,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) { if (call != null) _calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
-        public int listenerCount => _calls.Count;
 
         public void Invoke(T0 arg0)
         {
@@ -68,7 +62,6 @@ namespace UnityEngine.UI
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
-        public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
@@ -105,29 +98,6 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-
-        private ToggleEvent _onValueChanged;
-        private int _owner;
-        private bool _isOn;
-
-        public ToggleEvent onValueChanged
-        {
-            get => UIEvents.Own(this, ref _onValueChanged, ref _owner);
-            set { _onValueChanged = value; _owner = GetInstanceID(); }
-        }
-
-        public bool isOn
-        {
-            get => _isOn;
-            set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); }
-        }
-
-        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
-    }
-
     public class Slider : Selectable
     {
         public class SliderEvent : UnityEvent<float> { }
@@ -135,7 +105,6 @@ namespace UnityEngine.UI
         private SliderEvent _onValueChanged;
         private int _owner;
         private float _min, _max = 1f, _value;
-        private bool _whole;
 
         public SliderEvent onValueChanged
         {
@@ -145,65 +114,20 @@ namespace UnityEngine.UI
 
         public float minValue { get => _min; set { _min = value; Set(_value, true); } }
         public float maxValue { get => _max; set { _max = value; Set(_value, true); } }
-        public bool wholeNumbers { get => _whole; set { _whole = value; Set(_value, true); } }
         public float value { get => _value; set => Set(value, true); }
-        public float normalizedValue => Mathf.Approximately(_min, _max) ? 0f : Mathf.Clamp01((_value - _min) / (_max - _min));
-
-        public void SetValueWithoutNotify(float input) => Set(input, false);
 
         private void Set(float input, bool notify)
         {
             float v = Mathf.Clamp(input, Math.Min(_min, _max), Math.Max(_min, _max));
-            if (_whole) v = (float)Math.Round(v, MidpointRounding.ToEven);
             if (v == _value) return;
             _value = v;
             if (notify) onValueChanged.Invoke(v);
         }
     }
 
-    public class InputField : Selectable
-    {
-        public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
-
-        private OnChangeEvent _onValueChanged;
-        private SubmitEvent _onEndEdit;
-        private int _changeOwner, _endOwner;
-        private string _text = "";
-
-        public OnChangeEvent onValueChanged
-        {
-            get => UIEvents.Own(this, ref _onValueChanged, ref _changeOwner);
-            set { _onValueChanged = value; _changeOwner = GetInstanceID(); }
-        }
-
-        public SubmitEvent onEndEdit
-        {
-            get => UIEvents.Own(this, ref _onEndEdit, ref _endOwner);
-            set { _onEndEdit = value; _endOwner = GetInstanceID(); }
-        }
-
-        public int characterLimit { get; set; }
-        public Text textComponent { get; set; }
-
-        public string text
-        {
-            get => _text;
-            set
-            {
-                string v = value ?? "";
-                if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
-                if (v == _text) return;
-                _text = v;
-                if (textComponent != null) textComponent.text = v;
-                onValueChanged.Invoke(v);
-            }
-        }
-    }
-
     public class ContentSizeFitter : MonoBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
 
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
@@ -212,8 +136,6 @@ namespace UnityEngine.UI
     public class Shadow : MonoBehaviour
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
-        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public class Outline : Shadow { }

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class DynamicBone : MonoBehaviour
 {
-    public enum UpdateMode { Normal, AnimatePhysics, UnscaledTime, Default }
+    public enum UpdateMode { Normal, UnscaledTime, Default }
 
     public Transform m_Root;
     public float m_UpdateRate = 60f;
@@ -182,8 +182,8 @@ public class DynamicBone : MonoBehaviour
 
 public class DynamicBoneColliderBase : MonoBehaviour
 {
-    public enum Direction { X, Y, Z }
-    public enum Bound { Outside, Inside }
+    public enum Direction { X, Y }
+    public enum Bound { Outside }
 
     public Direction m_Direction = Direction.Y;
     public Vector3 m_Center = Vector3.zero;

@@ -37,8 +37,6 @@ public class ZRpc
         m_functions[method.GetStableHashCode()] = (rpc, pkg) => f(rpc, (T)ReadArg(pkg, typeof(T)));
     }
 
-    public void Unregister(string method) => m_functions.Remove(method.GetStableHashCode());
-
     public void Invoke(string method, params object[] parameters)
     {
         if (!IsConnected()) return;

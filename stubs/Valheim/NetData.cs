@@ -50,7 +50,6 @@ public class ZDO
 
     public bool IsValid() => !m_uid.IsNone();
     public long GetOwner() => m_owner;
-    public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => ZNet.instance != null && m_owner == ZNet.instance.GetUID();
 
     private void Put<T>(Dictionary<int, T> map, int key, T value)
@@ -165,7 +164,6 @@ public class ZPackage
         m_stream.Position = 0;
     }
 
-    public void Write(byte value) { m_writer.Write(value); }
     public void Write(bool value) { m_writer.Write(value); }
     public void Write(int value) { m_writer.Write(value); }
     public void Write(uint value) { m_writer.Write(value); }
@@ -198,7 +196,6 @@ public class ZPackage
         m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w);
     }
 
-    public byte ReadByte() => m_reader.ReadByte();
     public bool ReadBool() => m_reader.ReadBoolean();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();

@@ -109,7 +109,6 @@ public class Player : Humanoid
     }
 
     public override float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_baseStamina;
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
 
     public override void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_baseStamina);
@@ -324,10 +323,7 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
-        ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14,
-        Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107,
-        Ride = 110, All = 999
+        None = 0, Jump = 100, Sneak = 101, Run = 102, Swim = 103
     }
 
     public class Skill

@@ -28,9 +28,7 @@ public static class FileHelpers
     public enum FileSource
     {
         Auto,
-        Local,
-        Cloud,
-        Legacy
+        Local
     }
 }
 
@@ -66,14 +64,6 @@ public class SyncedList
         }
         catch (IOException) { }
         Reload();
-    }
-
-    public string GetPath() => m_path;
-
-    public List<string> GetList()
-    {
-        Reload();
-        return new List<string>(m_list);
     }
 
     public bool Contains(string id)

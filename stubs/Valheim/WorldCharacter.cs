@@ -58,7 +58,6 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetTrigger(string name) => Target?.SetTrigger(GetHash(name));
     public void SetBool(string name, bool value) => SetBool(GetHash(name), value);
     public void SetBool(int hash, bool value) => Target?.SetBool(hash, value);
-    public void SetFloat(string name, float value) => SetFloat(GetHash(name), value);
     public void SetFloat(int hash, float value) => Target?.SetFloat(hash, value);
 }
 
@@ -178,7 +177,6 @@ public class Character : MonoBehaviour
 
     public virtual bool TakeInput() => true;
     public void SetRun(bool run) => m_run = run;
-    public void SetWalk(bool walk) => m_walk = walk;
     public void SetCrouch(bool crouch) => m_crouchToggled = crouch;
 
     public void UpdateEyeRotation()

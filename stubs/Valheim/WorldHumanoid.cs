@@ -216,10 +216,7 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15,
-            Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22,
-            AmmoNonEquipable = 23, Trinket = 24
+            None = 0, Helmet = 6, Chest = 7, Customization = 10, Legs = 11, Misc = 16
         }
 
         public class SharedData
@@ -252,13 +249,12 @@ public class ObjectDB : MonoBehaviour
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
     private int m_indexedCount = -1;
 
-    // Host hook: the one ObjectDB, created on first use and kept across scenes.
+    // Host hook: the one ObjectDB, created on first use.
     public static ObjectDB Ensure()
     {
         if (instance != null)
             return instance;
         var go = new GameObject("_ObjectDB");
-        DontDestroyOnLoad(go);
         go.AddComponent<ObjectDB>();
         return instance;
     }
