@@ -32,7 +32,6 @@ internal static class Program
             menu.m_newCharacterName = name;
             menu.OnNewCharacterDone();
             if (menu.m_newCharacterError.Length != 0) return 1;
-            index = menu.m_profileIndex;
             System.Console.WriteLine($"[Example] Created character '{name}'.");
         }
         else

@@ -378,7 +378,7 @@ namespace BepInEx.Configuration
         }
 
         private static bool IsSupported(Type t) =>
-            t == typeof(string) || t == typeof(bool) || t == typeof(int) || t == typeof(long) || t == typeof(float) || t == typeof(double) || t.IsEnum;
+            t == typeof(string) || t == typeof(bool) || t == typeof(float);
 
         internal static string Serialize(object value, Type t)
         {
@@ -409,34 +409,11 @@ namespace BepInEx.Configuration
                 value = b;
                 return ok;
             }
-            if (t == typeof(int))
-            {
-                ok = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i);
-                value = i;
-                return ok;
-            }
-            if (t == typeof(long))
-            {
-                ok = long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long l);
-                value = l;
-                return ok;
-            }
             if (t == typeof(float))
             {
                 ok = float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float f);
                 value = f;
                 return ok;
-            }
-            if (t == typeof(double))
-            {
-                ok = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d);
-                value = d;
-                return ok;
-            }
-            if (t.IsEnum && Enum.TryParse(t, text, true, out object e))
-            {
-                value = e;
-                return true;
             }
             return false;
         }
