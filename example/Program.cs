@@ -1,5 +1,5 @@
 // The start: does the host's part for the mod, as BepInEx and Valheim would.
-// Usage: BeastTribes.Example --save DIR --name NAME [--server | --connect HOST:PORT --id ID] [--port PORT]
+// Usage: BeastTribes.Example --save DIR --name NAME [--server | --connect HOST:PORT --id ID] [--port PORT] [--language NAME]
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -18,6 +18,7 @@ internal static class Program
         Directory.CreateDirectory(save);
         PlayerProfile.SaveFolder = save;
         BepInEx.Paths.ConfigPath = save;
+        PlayerPrefs.SetString("language", Arg(args, "--language", "English"));
 
         // BepInEx: load the plug-in.
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();

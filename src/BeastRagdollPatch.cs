@@ -32,7 +32,7 @@ namespace BeastTribesFixesMod
                 }
 
                 string key = rig.ActiveBundleVariantKey;
-                if (string.IsNullOrEmpty(key))
+                if (string.IsNullOrEmpty(key) || !rig.HideHumanBodyBundle)
                 {
                     Log.LogInfo($"[BeastRagdollPatch] No active bundle variant on '{__instance.name}' — skipping ragdoll bundle.");
                     return;

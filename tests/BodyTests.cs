@@ -176,6 +176,17 @@ namespace BeastTribesFixesMod.Tests
                 Assert.True(Vector3.Distance(Bone(visual, "Hips").position, Bone(body, "Hips").position) < 1e-4f);
                 Assert.True(Bone(visual, "Head").rotation != Quaternion.identity);
                 Assert.True(Quaternion.Angle(Bone(visual, "Head").rotation, Bone(body, "Head").rotation) < 0.1f);
+
+                Object.Destroy(ragdoll.gameObject);   // beast, back to human, death: a plain ragdoll
+                GameHost.Leave();
+                p = Enter("RagdollViking", "BTlizard01", 1);
+                p.m_customData[RaceIdentity.Key] = RaceIdentity.Human;
+                GameHost.Frames(15);
+                p.Damage(hit);
+                GameHost.Frames(2);
+                ragdoll = Resources.FindObjectsOfTypeAll<Ragdoll>().Single();
+                Assert.True(ragdoll.m_mainModel.enabled);
+                Assert.Null(ragdoll.transform.Find("btfix_ragdoll_bundle"));
             }
             finally
             {

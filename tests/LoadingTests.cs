@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.Json;
 using HarmonyLib;
 using Jotunn.Managers;
 using Xunit;
@@ -18,6 +22,13 @@ namespace BeastTribesFixesMod.Tests
                 Assert.NotNull(SkillManager.Instance.GetSkill("org.RalviVo_DraroTra_BradeTec_Obratra_BeastTribes_Originals.skills." + code));
             Assert.True(LocalizationManager.Instance.GetLocalization().TryTranslate("English", "btfix_species_BTlynx01", out string lynx));
             Assert.Equal("Lynx", lynx);
+            string dir = Path.Combine(AppContext.BaseDirectory, "Translations");
+            var english = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(dir, "English.json"))).Keys;
+            foreach (string lang in new[] { "English", "Russian", "German", "Portuguese_Brazilian", "French" })
+            {
+                Assert.Equal(english, JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(dir, lang + ".json"))).Keys);
+                Assert.True(GameHost.Logged($"[Loc] Loaded '{lang}' ({english.Count} entries)"));
+            }
         }
     }
 }

@@ -192,17 +192,19 @@ namespace BeastTribesFixesMod.Tests
         {
             int port = GameProcess.FreePort();
             using var alice = GameProcess.Server("Alice", port);
-            using var bob = GameProcess.Client("Bob", port, alice);
             string config = Path.Combine(alice.Save, "VelvaVel.BeastTribesReimagined.cfg");
             alice.Send("beastTribes.allowSpeciesChange true");
             alice.Expect("Players may now change their own race.");
             Assert.Contains("AllowSpeciesChange = true", File.ReadAllText(config));
+            using var bob = GameProcess.Client("Bob", port, alice);
+            bob.Expect("From the server: ServerRules.AllowSpeciesChange = true");   // the server's rules reach a client
             bob.Send("beastTribes.disableSpeciesSkills true");
             bob.Expect(Denied);
 
             File.AppendAllText(alice.AdminList, "bob\n");
             bob.Expect("The server says this player is an admin.");
             bob.Send("beastTribes.disableSpeciesSkills true");
+            bob.Expect("From the server: Perks.Admin.AdminDisablePerks = true");
             bob.Expect("Race perks, including dragon flight, are now disabled for everyone.");
             alice.Expect("requester=bob rule=disableSpeciesSkills enabled=True.");
             Assert.Contains("AdminDisablePerks = true", File.ReadAllText(config));

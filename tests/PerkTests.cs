@@ -156,7 +156,7 @@ namespace BeastTribesFixesMod.Tests
                     Attack previous = p.m_currentAttack;
                     Press("Attack");
                     GameHost.Frames(1);
-                    Assert.Equal(Map(level, 2f, 5f), p.m_currentAttack.m_damageMultiplier, 4);
+                    Assert.Equal(Map(level, 2f, 5f) * p.m_unarmedDamage, p.m_currentAttack.m_lastHitDamage, 4);
                     if (previous != null)
                         Assert.Equal(1f, previous.m_damageMultiplier);
                     if (level == 0f)
@@ -385,9 +385,8 @@ namespace BeastTribesFixesMod.Tests
                 SpeciesPerksConfig.SetAdminDisablePerks(false);
                 GameHost.Frames(3);
                 Assert.Equal(8f, p.m_runStaminaDrain);
-                SpeciesPerks.ClearAppliedEffects(p);
 
-                SpeciesPerksConfig.SetDisablePerks("PerkOff", true);
+                SpeciesPerksConfig.SetDisablePerks("PerkOff", true);   // as the .cfg does: nothing else clears
                 GameHost.Frames(3);
                 Assert.Equal(10f, p.m_runStaminaDrain);
                 SetRace(p, "BTwolf01");

@@ -237,7 +237,11 @@ namespace BeastTribesFixesMod
                     SkillsManager.Raise(__instance, species, 0.01f);
 
                 if (disabled)
+                {
+                    if (_applied.TryGetValue(__instance, out Applied disabledApplied))
+                        disabledApplied.Sprint.Restore(ref __instance.m_runStaminaDrain);
                     return;
+                }
 
                 _applied.GetValue(__instance, _ => new Applied()).Sprint.Apply(
                     ref __instance.m_runStaminaDrain,
@@ -250,7 +254,7 @@ namespace BeastTribesFixesMod
         [HarmonyPatch(typeof(Attack), nameof(Attack.DoMeleeAttack))]
         internal static class Attack_DoMeleeAttack_WolfPatch
         {
-            private static void Postfix(Attack __instance)
+            private static void Prefix(Attack __instance)
             {
                 if (__instance == null)
                     return;

@@ -96,7 +96,7 @@ namespace BeastTribesFixesMod
             if (!RaceAdmin.CanSelectOwnRace) return;
             RaceAdmin.Request("", "", result =>
             {
-                if (result.Success)
+                if (_open && result.Success)
                 {
                     Close();
                     AdminSpeciesMenu.Open(result, selfService: true);
@@ -144,7 +144,7 @@ namespace BeastTribesFixesMod
             _disablePerks = Button("", -170, ToggleDisablePerks);
             _hideArmor = Button("", -214, ToggleHideArmor);
             _changeRace = Button(Loc.T("btfix_menu_change_race"), -258, ChangeRace);
-            Button(Loc.T("btfix_menu_close"), -302, Close);
+            Button(Loc.T("btfix_ui_close"), -302, Close);
             _panel.SetActive(false);
         }
     }

@@ -275,6 +275,14 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        public ConfigEntryBase[] GetConfigEntries()
+        {
+            lock (_gate)
+            {
+                return _entries.Values.ToArray();
+            }
+        }
+
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));

@@ -1,6 +1,10 @@
-// Stand-in for Jotunn (localisation, skills, prefab cache, synchronisation), not the real library.
+// Stand-in for Jotunn (localisation, skills, prefab cache, admin status and admin-only config sync), not the real library.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using BepInEx;
+using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using UnityEngine;
@@ -107,10 +111,71 @@ namespace Jotunn.Managers
 
     public class SynchronizationManager
     {
+        private const string ConfigRpc = "JotunnConfigSync";
+        private readonly HashSet<ConfigFile> _watched = new HashSet<ConfigFile>();
+
         public static SynchronizationManager Instance { get; } = new SynchronizationManager();
+
+        // Jotunn starts with the game, before the plug-ins that use it connect anywhere.
+        [ModuleInitializer]
+        internal static void Init() => ZNet.PeerReady += Instance.OnPeerReady;
 
         // True on the server; on a client whatever the server last said about this client (sent at the handshake
         // and whenever the server's admin list changes).
         public bool PlayerIsAdmin => ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost();
+
+        // The loaded plug-ins' config files.
+        private static IEnumerable<ConfigFile> Configs() => Resources.FindObjectsOfTypeAll<BaseUnityPlugin>().Select(p => p.Config);
+
+        // An entry whose description carries a ConfigurationManagerAttributes (the plug-in's own class) with IsAdminOnly true.
+        private static bool IsAdminOnly(ConfigEntryBase entry) => entry.Description.Tags.Any(tag =>
+            tag?.GetType().Name == "ConfigurationManagerAttributes" && tag.GetType().GetField("IsAdminOnly")?.GetValue(tag) is true);
+
+        private static ZPackage Package(IEnumerable<ConfigEntryBase> entries)
+        {
+            var pkg = new ZPackage();
+            ConfigEntryBase[] list = entries.ToArray();
+            pkg.Write(list.Length);
+            foreach (ConfigEntryBase entry in list)
+            {
+                pkg.Write(entry.Definition.Section);
+                pkg.Write(entry.Definition.Key);
+                pkg.Write(entry.GetSerializedValue());
+            }
+            return pkg;
+        }
+
+        // A client takes the server's values; the server sends them all to the new client and watches for changes.
+        private void OnPeerReady(ZNetPeer peer)
+        {
+            if (!ZNet.instance.IsServer())
+            {
+                peer.m_rpc.Register<ZPackage>(ConfigRpc, RPC_Config);
+                return;
+            }
+            foreach (ConfigFile config in Configs())
+                if (_watched.Add(config)) config.SettingChanged += OnSettingChanged;
+            peer.m_rpc.Invoke(ConfigRpc, Package(Configs().SelectMany(c => c.GetConfigEntries()).Where(IsAdminOnly)));
+        }
+
+        private static void OnSettingChanged(object sender, SettingChangedEventArgs args)
+        {
+            if (ZNet.instance == null || !ZNet.instance.IsServer() || !IsAdminOnly(args.ChangedSetting)) return;
+            ZPackage pkg = Package(new[] { args.ChangedSetting });
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+                if (peer.IsReady()) peer.m_rpc.Invoke(ConfigRpc, pkg);
+        }
+
+        private static void RPC_Config(ZRpc rpc, ZPackage pkg)
+        {
+            for (int count = pkg.ReadInt(); count > 0; count--)
+            {
+                string section = pkg.ReadString(), key = pkg.ReadString(), value = pkg.ReadString();
+                ConfigEntryBase entry = Configs().SelectMany(c => c.GetConfigEntries())
+                    .FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key && IsAdminOnly(e));
+                if (entry != null && entry.SetSerializedValue(value))
+                    System.Console.WriteLine($"[SynchronizationManager] From the server: {section}.{key} = {value}");
+            }
+        }
     }
 }

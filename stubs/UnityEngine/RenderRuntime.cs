@@ -361,6 +361,11 @@ namespace UnityEngine
         {
             lock (s_values) return s_values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
         }
+
+        public static void SetString(string key, string value)
+        {
+            lock (s_values) s_values[key] = value;
+        }
     }
 
     public class Font : Object

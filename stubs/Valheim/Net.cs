@@ -228,6 +228,9 @@ public class ZNet : MonoBehaviour
     private readonly Dictionary<ZDOID, Player> m_remotePlayers = new Dictionary<ZDOID, Player>();
     public SyncedList m_adminList;
 
+    // Host hook for libraries (Jotunn's config sync): a peer's join handshake is done, on the server and the client.
+    public static event Action<ZNetPeer> PeerReady;
+
     // Host hooks, set before the world starts (as the main menu does): a listen server on a port (0: no listener),
     // or a client of host:port that introduces itself with an id.
     public static void SetServer(int port)
@@ -480,12 +483,17 @@ public class ZNet : MonoBehaviour
         peer.m_uid = pkg.ReadLong();
         peer.m_playerName = pkg.ReadString();
         peer.m_characterID = pkg.ReadZDOID();
-        if (!m_isServer) return;
+        if (!m_isServer)
+        {
+            PeerReady?.Invoke(peer);
+            return;
+        }
         System.Console.WriteLine($"[ZNet] '{peer.m_playerName}' ({peer.m_socket.GetHostName()}) joined.");
         rpc.Invoke("PeerInfo", PeerInfoPackage());
         SendAdminStatus(peer);
         foreach (ZDO zdo in m_zdos.Values) rpc.Invoke("ZDOData", Serialize(zdo));
         UpdatePlayerList();
+        PeerReady?.Invoke(peer);
     }
 }
 
