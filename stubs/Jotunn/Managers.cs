@@ -124,8 +124,9 @@ namespace Jotunn.Managers
         // and whenever the server's admin list changes).
         public bool PlayerIsAdmin => ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost();
 
-        // The loaded plug-ins' config files.
+        // The loaded plug-ins' config files, and their admin-only entries.
         private static IEnumerable<ConfigFile> Configs() => Resources.FindObjectsOfTypeAll<BaseUnityPlugin>().Select(p => p.Config);
+        private static IEnumerable<ConfigEntryBase> AdminOnlyEntries() => Configs().SelectMany(c => c.GetConfigEntries()).Where(IsAdminOnly);
 
         // An entry whose description carries a ConfigurationManagerAttributes (the plug-in's own class) with IsAdminOnly true.
         private static bool IsAdminOnly(ConfigEntryBase entry) => entry.Description.Tags.Any(tag =>
@@ -155,7 +156,7 @@ namespace Jotunn.Managers
             }
             foreach (ConfigFile config in Configs())
                 if (_watched.Add(config)) config.SettingChanged += OnSettingChanged;
-            peer.m_rpc.Invoke(ConfigRpc, Package(Configs().SelectMany(c => c.GetConfigEntries()).Where(IsAdminOnly)));
+            peer.m_rpc.Invoke(ConfigRpc, Package(AdminOnlyEntries()));
         }
 
         private static void OnSettingChanged(object sender, SettingChangedEventArgs args)
@@ -171,8 +172,7 @@ namespace Jotunn.Managers
             for (int count = pkg.ReadInt(); count > 0; count--)
             {
                 string section = pkg.ReadString(), key = pkg.ReadString(), value = pkg.ReadString();
-                ConfigEntryBase entry = Configs().SelectMany(c => c.GetConfigEntries())
-                    .FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key && IsAdminOnly(e));
+                ConfigEntryBase entry = AdminOnlyEntries().FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
                 if (entry != null && entry.SetSerializedValue(value))
                     System.Console.WriteLine($"[SynchronizationManager] From the server: {section}.{key} = {value}");
             }
