@@ -852,6 +852,9 @@ namespace BeastTribesFixesMod
                         SetHumanBodyOverlaysHidden(btPlayer.m_visEquipment, _currentRig, false);
                         return;
                     }
+                    // The overlay below paints this player's own skin, not that of the last player set up.
+                    _bundleSkinTexture   = chosenVariant.Skin;
+                    _bundleNormalTexture = chosenVariant.Normal;
 
                     GameObject bundleInst = _bundleInstance;
                     if (bundleInst != null && !bundleInst.activeSelf && !btPlayer.IsDead())
@@ -1889,18 +1892,26 @@ namespace BeastTribesFixesMod
             var key = (skinId, pantsId, chestId);
             Texture2D cached;
             if (_compositeCache.TryGetValue(key, out cached)) return cached;
-            if (skin == null && pants == null) return null;
+            if (skin == null && pants == null && chest == null) return null;
 
             try
             {
                 int w = skin != null ? skin.width : pants != null ? pants.width : chest != null ? chest.width : 512;
                 int h = skin != null ? skin.height : pants != null ? pants.height : chest != null ? chest.height : 512;
-                Color32[] pixels = skin != null ? MakeReadable(skin, w, h).GetPixels32() : new Color32[w * h];
+                // The readable snapshots are ours: each goes once its pixels are read.
+                Color32[] Pixels(Texture src)
+                {
+                    Texture2D snap = MakeReadable(src, w, h);
+                    Color32[] read = snap.GetPixels32();
+                    UnityEngine.Object.Destroy(snap);
+                    return read;
+                }
+                Color32[] pixels = skin != null ? Pixels(skin) : new Color32[w * h];
                 Color32[] maskPixels = null;
                 Texture2D mask = ArmorFixPatch.PlacementMask;
-                if (mask != null) maskPixels = MakeReadable(mask, w, h).GetPixels32();
-                if (pants != null) AlphaOverMasked(pixels, MakeReadable(pants, w, h).GetPixels32(), maskPixels, MaskChannel.R);
-                if (chest != null) AlphaOverMasked(pixels, MakeReadable(chest, w, h).GetPixels32(), maskPixels, MaskChannel.G);
+                if (mask != null) maskPixels = Pixels(mask);
+                if (pants != null) AlphaOverMasked(pixels, Pixels(pants), maskPixels, MaskChannel.R);
+                if (chest != null) AlphaOverMasked(pixels, Pixels(chest), maskPixels, MaskChannel.G);
 
                 Texture2D result = new Texture2D(w, h, TextureFormat.RGBA32, true);
                 result.SetPixels32(pixels);

@@ -59,6 +59,15 @@ namespace BeastTribesFixesMod.Tests
                 Assert.True(Vector3.Distance(hips0 + new Vector3(0.2f, 0f, 0.1f), hips.position) < 1e-4f);
                 Assert.Equal(30f, Quaternion.Angle(head0, head.rotation), 2);
 
+                Player other = PlayerSpawner.Create("BodyWolf", ZNet.instance.CreateZDO(), false);   // another player, a wolf
+                other.m_nview.GetZDO().Set("BTWornItem", "BTwolf01");
+                other.m_nview.GetZDO().Set("LastUpdate", 1L);
+                GameHost.Frames(30);
+                Assert.Equal("BTwolf01_M", other.GetComponent<BeastBodyRig>().ActiveBundleVariantKey);
+                Assert.Equal("BTfox01_F", Overlay(p, "_MainTex").name);   // each keeps its own skin
+                Assert.Equal("BTwolf01_M", Overlay(other, "_MainTex").name);
+                Object.Destroy(other.gameObject);
+
                 p.m_customData[RaceIdentity.Key] = RaceIdentity.Human;
                 GameHost.Frames(15);
                 Assert.Same(vis.m_models[1].m_mesh, vis.m_bodyModel.sharedMesh);
@@ -107,6 +116,11 @@ namespace BeastTribesFixesMod.Tests
                 Assert.StartsWith("btfix_masked_ArmorBronzeCharTexture_beast_m", Overlay(p, "_ChestTex").name);
 
                 SpeciesPerksConfig.SetHideArmor("ArmourWolf", true);
+                GameHost.Frames(11);
+                Assert.All(Armour(vis), r => Assert.False(r.gameObject.activeInHierarchy));
+                p.UnequipItem(p.m_chestItem);   // armour put on while hidden is hidden too
+                GameHost.Frames(1);
+                p.EquipItem("ArmorBronzeChest");
                 GameHost.Frames(11);
                 Assert.All(Armour(vis), r => Assert.False(r.gameObject.activeInHierarchy));
                 SpeciesPerksConfig.SetHideArmor("ArmourWolf", false);

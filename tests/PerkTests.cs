@@ -76,6 +76,12 @@ namespace BeastTribesFixesMod.Tests
                         GameHost.Frames(1);
                         Assert.Equal(p.m_jumpForce + Map(level, 0f, 2f), p.m_body.linearVelocity.y, 4);
                         Hold();
+                        GameHost.Frames(2);
+                        float rising = p.m_body.linearVelocity.y;
+                        Hold("Jump");   // a press in the air: no jump, so no boost
+                        GameHost.Frames(1);
+                        Assert.True(p.m_body.linearVelocity.y < rising);
+                        Hold();
                         GameHost.Frames(120);   // lands again
                         Assert.True(p.IsOnGround());
                         if (level == 0f)
@@ -261,6 +267,26 @@ namespace BeastTribesFixesMod.Tests
                     Assert.Equal(speed, p.m_speed);
                     Hold();
                 }
+
+                // A running take-off below one metre: the lift is not saved up for a burst above it.
+                p.m_stamina = 40f;
+                Hold("Run", "Forward");
+                GameHost.Frames(20);
+                foreach (int wait in new[] { 5, 0 })
+                {
+                    Hold("Run", "Forward", "Jump");
+                    GameHost.Frames(1);
+                    Hold("Run", "Forward");
+                    GameHost.Frames(wait);
+                }
+                Assert.True(SpeciesPerks.IsDragonFlying(p) && p.transform.position.y < 1f);
+                for (int i = 0; i < 10; i++)
+                {
+                    float rising = p.m_body.linearVelocity.y;
+                    GameHost.Frames(1);
+                    Assert.True(p.m_body.linearVelocity.y < rising);
+                }
+                Assert.True(p.transform.position.y > 1f);
             }
             finally { Done(); }
         }
@@ -298,11 +324,16 @@ namespace BeastTribesFixesMod.Tests
                 GameHost.Frames(1);
                 Assert.Contains("Auto-fly:\t<color=red>Off", hud.text);
 
-                float health = p.GetHealth();
                 Hold("Crouch");
-                GameHost.Frames(300);
+                int hits = 0;
+                for (int i = 0; i < 300; i++)
+                {
+                    float health = p.GetHealth();
+                    GameHost.Frames(1);
+                    if (p.GetHealth() < health) hits++;
+                }
                 Assert.False(SpeciesPerks.IsDragonFlying(p));
-                Assert.True(p.GetHealth() < health);
+                Assert.Equal(1, hits);   // one crash, one hit
                 Assert.True(hud == null);
             }
             finally { Done(); }

@@ -82,6 +82,11 @@ namespace BeastTribesFixesMod.Tests
                 GameHost.Frames(15);
                 Assert.Equal("", Worn(player));
                 Assert.Null(player.transform.Find("BTfox01_skin"));
+
+                Assert.True(SpeciesEquip.Set(player, "BTwolf01"));   // the first race is committed, then kept
+                Assert.Equal("BTwolf01", Worn(player));
+                Assert.False(SpeciesEquip.Set(player, "BTfox01"));
+                Assert.True(CharacterRace.TryGet(player, out string race) && race == "BTwolf01");
             }
             finally { GameHost.Leave(); }
         }

@@ -180,7 +180,7 @@ namespace BeastTribesFixesMod
         {
             return player is Player localPlayer &&
                    localPlayer == Player.m_localPlayer &&
-                   RaceIdentity.CanApply(localPlayer.m_customData, code) &&
+                   RaceIdentity.TryCommit(localPlayer.m_customData, code) &&
                    ApplySaved(localPlayer);
         }
 

@@ -166,9 +166,15 @@ namespace BeastTribesFixesMod
         [HarmonyPatch(typeof(Character), nameof(Character.Jump))]
         internal static class Character_Jump_FoxPatch
         {
-            private static void Postfix(Character __instance, bool force)
+            // The game's jump only fires from the ground (or when forced).
+            private static void Prefix(Character __instance, out bool __state)
             {
-                if (!(__instance is Player player))
+                __state = __instance.IsOnGround();
+            }
+
+            private static void Postfix(Character __instance, bool force, bool __state)
+            {
+                if (!(__instance is Player player) || !(__state || force))
                     return;
 
                 if (!TryResolve(player, _foxes, out string species, out float level, out bool disabled))
@@ -300,6 +306,7 @@ namespace BeastTribesFixesMod
             internal bool FlapHeld;
             internal bool AutoFly;
             internal bool AutoFlyHeld;
+            internal bool Crashed;
             internal float FlapTimer;
             internal float LastJump = -10f;
             internal float Speed;
@@ -407,8 +414,10 @@ namespace BeastTribesFixesMod
 
                     float pushForce = run
                         ? DragonFlightFastSpeed : DragonFlightSlowSpeed;
-                    state.Impulses.Add(new FlightImpulse(
-                        new Vector3(0f, Mathf.Clamp(horizontal.magnitude, 0f, 10f), 0f), -1f));
+                    // The lift lasts one frame; impulses are only spent above one metre.
+                    if (obstacle > 1f)
+                        state.Impulses.Add(new FlightImpulse(
+                            new Vector3(0f, Mathf.Clamp(horizontal.magnitude, 0f, 10f), 0f), -1f));
                     bool stopSlowDrop = false;
                     bool forceBrake = false;
                     if (flap)
@@ -550,14 +559,17 @@ namespace BeastTribesFixesMod
                         foreach (float speed in state.RecentSpeed)
                             recentSpeed += speed;
                         recentSpeed /= state.RecentSpeed.Count;
-                        if (recentSpeed >= 10f)
+                        if (recentSpeed >= 10f && !state.Crashed)
                         {
-                            // Crashing into the ground at speed hurts.
+                            // Crashing into the ground at speed hurts, once until the dragon climbs again.
+                            state.Crashed = true;
                             HitData hit = new HitData { m_dir = velocity, m_pushForce = recentSpeed, m_point = player.transform.position };
                             hit.m_damage.m_damage = recentSpeed / 5f;
                             player.Damage(hit);
                         }
                     }
+                    else
+                        state.Crashed = false;
                 }
                 else if (doubleJump && !player.IsOnGround())
                 {
@@ -609,6 +621,7 @@ namespace BeastTribesFixesMod
             state.Flying = false;
             state.Impulses.Clear();
             state.AutoFly = false;
+            state.Crashed = false;
             player.m_speed = state.Speed;
             player.m_runSpeed = state.RunSpeed;
             player.m_airControl = state.AirControl;

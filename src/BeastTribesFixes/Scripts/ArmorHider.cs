@@ -74,8 +74,10 @@ namespace BeastTribesFixesMod
             bool wantHidden = hasSpecies && SpeciesPerksConfig.IsHideArmor(SpeciesEquip.GetHumanoidPlayerName(player));
 
             // We only need to act when the state actually changes or
-            // we've never applied before.
-            if (_hasAppliedOnce && wantHidden == _lastAppliedState)
+            // we've never applied before; while hidden, armor created since
+            // the last call (new items, a new player object) is hidden too.
+            bool changed = !_hasAppliedOnce || wantHidden != _lastAppliedState;
+            if (!changed && !wantHidden)
                 return;
 
             // wantHidden=true  → keep armor MESHES hidden (the species fixes the look)
@@ -85,7 +87,8 @@ namespace BeastTribesFixesMod
             _hasAppliedOnce = true;
             _lastAppliedState = wantHidden;
 
-            Plugin.Log.LogInfo($"[ArmorHider] {(wantHidden ? "Hiding" : "Showing")} armor for local player in species '{(hasSpecies ? speciesKey : "<human>")}'.");
+            if (changed)
+                Plugin.Log.LogInfo($"[ArmorHider] {(wantHidden ? "Hiding" : "Showing")} armor for local player in species '{(hasSpecies ? speciesKey : "<human>")}'.");
         }
 
         private static void SetActive(VisEquipment vis, bool active)

@@ -629,6 +629,7 @@ namespace BeastTribesFixesMod
 
                     smr.sharedMesh = orig.Mesh;
                     if (orig.Bones != null)  smr.bones = orig.Bones;
+                    if (orig.Material != null && smr.sharedMaterial != orig.Material) UnityEngine.Object.Destroy(smr.sharedMaterial);
                     if (orig.Material != null) smr.sharedMaterial = orig.Material;
                     smr.rootBone  = orig.RootBone;
                     smr.localBounds = orig.LocalBounds;
@@ -1014,6 +1015,9 @@ namespace BeastTribesFixesMod
                                         $"exposes neither _MetallicGlossMap nor _SpecGlossMap — skipping.");
                                 }
                             }
+                            // The material of an earlier swap is ours: it goes with it.
+                            if (_originalSmrState.TryGetValue(smrId, out OriginalSmrState swappedSt) && smr.sharedMaterial != swappedSt.Material)
+                                UnityEngine.Object.Destroy(smr.sharedMaterial);
                             smr.sharedMaterial = armorMat;
                         }
                     }
