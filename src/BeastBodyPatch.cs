@@ -817,7 +817,7 @@ namespace BeastTribesFixesMod
                         // against the new bundle instance.
                         _bundleMatProbeLogged          = false;
                         _lastBoundOverlayLogged        = false;
-                        _placementMaskWarnedRouteB     = false;
+                        _placementMaskWarned           = false;
                         foreach (var kv in _preMaskedCache) {
                             // Only destroy the runtime-generated textures; the
                             // bundle's original textures are owned by the AssetBundle.
@@ -1637,7 +1637,7 @@ namespace BeastTribesFixesMod
         private static readonly HashSet<int>    _loggedBeastBodyShaders = new HashSet<int>();
         private static bool _bundleMatProbeLogged = false;
         private static bool _lastBoundOverlayLogged = false;
-        private static bool _placementMaskWarnedRouteB = false;
+        private static bool _placementMaskWarned = false;
 
         private static void LogBeastBodyShaderSlotsOnce(SkinnedMeshRenderer smr, Material origMat)
         {
@@ -2040,7 +2040,7 @@ namespace BeastTribesFixesMod
             }
         }
 
-        // ── Bundle overlay (Route B1) ────────────────────────────────────────
+        // ── Bundle overlay ───────────────────────────────────────────────────
         // Binds the armor textures, pre-masked per zone, into the clean bundle
         // material's overlay slots and keeps the species skin on _MainTex.
         private static void ApplyBundleArmorOverlay(Texture2D legsTex, Texture2D chestTex,
@@ -2073,9 +2073,9 @@ namespace BeastTribesFixesMod
                 catch {}
             }
 
-            if (ArmorFixPatch.PlacementMask == null && !_placementMaskWarnedRouteB)
+            if (ArmorFixPatch.PlacementMask == null && !_placementMaskWarned)
             {
-                _placementMaskWarnedRouteB = true;
+                _placementMaskWarned = true;
                 Plugin.Log.LogWarning("[BeastBodyPatch] Route B1: PlacementMask missing — char-skin overlays will paint into both pants and chest slots at once.  Ship ArmorPlacementMask in armor.bundle or switch to per-zone atlases (alpha-zero outside each slot's UV region).");
             }
 

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BeastTribesFixesMod.Tests
 {
-    /// <summary>Beast body, armour, tail physics, ragdoll and dragon visuals (jobs 10, 12–15) on the placeholder art.</summary>
+    /// <summary>Beast body, armour, tail physics, ragdoll and dragon visuals on the placeholder art.</summary>
     public class BodyTests
     {
         private static Player Enter(string name, string race, int model)

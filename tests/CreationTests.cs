@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BeastTribesFixesMod.Tests
 {
-    /// <summary>Issue 5: race and hair on the creation screen, the menu preview's race and the legacy import at Start.</summary>
+    /// <summary>Race and hair on the creation screen, the menu preview's race and the legacy import at Start.</summary>
     public class CreationTests
     {
         private static FejdStartup OpenMenu(string select = null)

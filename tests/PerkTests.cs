@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BeastTribesFixesMod.Tests
 {
-    /// <summary>Race perks (job 5) through the patched game loop: the host holds buttons and runs frames.</summary>
+    /// <summary>Race perks through the patched game loop: the host holds buttons and runs frames.</summary>
     public class PerkTests
     {
         // Skill level with armour worn, or null: no armour (full strength).

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BeastTribesFixesMod.Tests
 {
-    /// <summary>Issue 4: the race in the character save, the legacy-config fallback and the BeastTribes 1.2 skill carry-over.</summary>
+    /// <summary>The race in the character save, the legacy-config fallback and the BeastTribes 1.2 skill carry-over.</summary>
     public class SaveTests
     {
         /// <summary>Writes a character file the way an older build left it: no race key.</summary>
