@@ -453,7 +453,7 @@ namespace BeastTribesFixesMod
             // ── Tier 1c: unsuffixed dimorphic canids ("vixen" / "fox") ────────
             {
                 string goLower = goName.ToLowerInvariant();
-                foreach (var (token, species2, sex2) in new[] {
+                foreach (var (token, tokenSpecies, tokenSex) in new[] {
                     ("vixen", "BTfox01", 'F'), ("fox", "BTfox01", 'M'),
                 })
                 {
@@ -462,8 +462,8 @@ namespace BeastTribesFixesMod
                          && goLower.StartsWith(token, StringComparison.Ordinal)
                          && !char.IsLetter(goLower[token.Length])))  // word boundary
                     {
-                        species = species2;
-                        sex     = sex2;
+                        species = tokenSpecies;
+                        sex     = tokenSex;
                         reason  = "GO-name-dimorphic('" + token + "')";
                         priority = 2;
                         return;
@@ -656,7 +656,7 @@ namespace BeastTribesFixesMod
         private static Material    _bundleCleanMat { get { return _currentRig?.BundleCleanMat; }   set { if (_currentRig != null) _currentRig.BundleCleanMat = value; } }
 
         internal static Material BundleCleanMaterial { get { return _bundleCleanMat; } }
-        private static bool _isDigigradeActive       { get { return _currentRig != null && _currentRig.IsDigigradeActive; }    set { if (_currentRig != null) _currentRig.IsDigigradeActive = value; } }
+        private static bool _isDigitigradeActive     { get { return _currentRig != null && _currentRig.IsDigitigradeActive; }  set { if (_currentRig != null) _currentRig.IsDigitigradeActive = value; } }
         private static bool _hideHumanBody           { get { return _currentRig != null && _currentRig.HideHumanBodyBundle; }  set { if (_currentRig != null) _currentRig.HideHumanBodyBundle = value; } }
 
         internal static Mesh SourceLegMesh { get { return _lowerLegMesh; } }
@@ -847,7 +847,7 @@ namespace BeastTribesFixesMod
                     if (!_skeletonReady)
                     {
                         _hideHumanBody = false;
-                        _isDigigradeActive  = false;
+                        _isDigitigradeActive  = false;
                         RestoreHumanBodyMesh(btPlayer.m_visEquipment);
                         SetHumanBodyOverlaysHidden(btPlayer.m_visEquipment, _currentRig, false);
                         return;
@@ -950,7 +950,7 @@ namespace BeastTribesFixesMod
                     VisEquipment vis = btPlayer.m_visEquipment;
                     bool overlayOn = !string.IsNullOrEmpty(GetSpeciesName(__instance))
                                      && ArmorFixPatch.TryGetHiddenMask(vis, out _);
-                    _isDigigradeActive = overlayOn;
+                    _isDigitigradeActive = overlayOn;
 
                     if (!_hierarchyLogged)
                     {
@@ -992,9 +992,9 @@ namespace BeastTribesFixesMod
 
                     if (!variantAvailable) {
                         VisEquipment ve = btPlayer.m_visEquipment;
-                        bool diigradeBootOn = ArmorFixPatch.TryGetHiddenMask(ve, out _);
+                        bool digitigradeBootOn = ArmorFixPatch.TryGetHiddenMask(ve, out _);
                         bool showLL;
-                        if (diigradeBootOn) {
+                        if (digitigradeBootOn) {
                             showLL = true;
                         } else {
                             // Fall back to the replicated ZDO key when the overlay
@@ -1010,13 +1010,13 @@ namespace BeastTribesFixesMod
                         }
                         bool wantHidden = !showLL;
                         if (wantHidden != _lastHideLL) {
-                            Plugin.Log.LogInfo($"[BeastBodyPatch] LowerLeg visibility changed: show={showLL} hasDiigradeBoot={diigradeBootOn}");
+                            Plugin.Log.LogInfo($"[BeastBodyPatch] LowerLeg visibility changed: show={showLL} hasDiigradeBoot={digitigradeBootOn}");
                             _lastHideLL = wantHidden;
                         }
                         foreach (SkinnedMeshRenderer lowerLegSMR in lowerLegSMRs)
                             lowerLegSMR.enabled = showLL;
 
-                        if (diigradeBootOn) {
+                        if (digitigradeBootOn) {
                             foreach (SkinnedMeshRenderer smr in chestSMRs)    smr.enabled = true;
                             foreach (SkinnedMeshRenderer smr in legSMRs)      smr.enabled = true;
                             foreach (SkinnedMeshRenderer smr in upperArmSMRs) smr.enabled = true;
@@ -1032,7 +1032,7 @@ namespace BeastTribesFixesMod
                             legTex = chestTex = null;
                             legMetal = chestMetal = null;
                         }
-                        if (diigradeBootOn && legTex != null) {
+                        if (digitigradeBootOn && legTex != null) {
                             ApplyArmorTextures(chestSMRs, legTex, chestTex, legMetal, chestMetal);
                             ApplyArmorTextures(legSMRs, legTex, null, legMetal, null);
                             ApplyArmorTextures(lowerLegSMRs, legTex, null, legMetal, null);
@@ -1822,16 +1822,16 @@ namespace BeastTribesFixesMod
         private static void ApplyArmorTextures(List<SkinnedMeshRenderer> smrs, Texture2D legsTex, Texture2D chestTex,
                                                  Texture2D legsMetal = null, Texture2D chestMetal = null,
                                                  Texture2D skinOverride = null) {
-            foreach (SkinnedMeshRenderer lowerLegSMR in smrs) {
-                if (lowerLegSMR == null || lowerLegSMR.sharedMaterial == null) continue;
-                int id = lowerLegSMR.GetInstanceID();
+            foreach (SkinnedMeshRenderer smr in smrs) {
+                if (smr == null || smr.sharedMaterial == null) continue;
+                int id = smr.GetInstanceID();
                 if (!_legMatCache.TryGetValue(id, out Material newMat)) {
-                    _legOrigMatCache[id] = lowerLegSMR.sharedMaterial;
-                    newMat = new Material(lowerLegSMR.sharedMaterial);
+                    _legOrigMatCache[id] = smr.sharedMaterial;
+                    newMat = new Material(smr.sharedMaterial);
                     _legMatCache[id] = newMat;
-                    LogBeastBodyShaderSlotsOnce(lowerLegSMR, lowerLegSMR.sharedMaterial);
+                    LogBeastBodyShaderSlotsOnce(smr, smr.sharedMaterial);
                 }
-                if (lowerLegSMR.sharedMaterial != newMat) lowerLegSMR.sharedMaterial = newMat;
+                if (smr.sharedMaterial != newMat) smr.sharedMaterial = newMat;
 
                 // When skinOverride is provided, use it as the base color
                 // instead of the original material's _MainTex.
@@ -1845,7 +1845,7 @@ namespace BeastTribesFixesMod
                 if (composite != null && newMat.mainTexture != composite) newMat.mainTexture = composite;
 
                 if (legsMetal != null || chestMetal != null)
-                    ApplyMetallicComposite(newMat, lowerLegSMR.GetInstanceID(), legsMetal, chestMetal);
+                    ApplyMetallicComposite(newMat, smr.GetInstanceID(), legsMetal, chestMetal);
             }
         }
 
@@ -2027,15 +2027,15 @@ namespace BeastTribesFixesMod
 
         // Replaces diffuse only on a per-renderer material clone.
         private static void ApplySkinTexture(List<SkinnedMeshRenderer> smrs, Texture2D tex) {
-            foreach (SkinnedMeshRenderer lowerLegSMR in smrs) {
-                if (lowerLegSMR == null || lowerLegSMR.sharedMaterial == null) continue;
-                int id = lowerLegSMR.GetInstanceID();
+            foreach (SkinnedMeshRenderer smr in smrs) {
+                if (smr == null || smr.sharedMaterial == null) continue;
+                int id = smr.GetInstanceID();
                 if (!_legMatCache.TryGetValue(id, out Material newMat)) {
-                    _legOrigMatCache[id] = lowerLegSMR.sharedMaterial;
-                    newMat = new Material(lowerLegSMR.sharedMaterial);
+                    _legOrigMatCache[id] = smr.sharedMaterial;
+                    newMat = new Material(smr.sharedMaterial);
                     _legMatCache[id] = newMat;
                 }
-                if (lowerLegSMR.sharedMaterial != newMat) lowerLegSMR.sharedMaterial = newMat;
+                if (smr.sharedMaterial != newMat) smr.sharedMaterial = newMat;
                 if (newMat.mainTexture != tex) newMat.mainTexture = tex;
             }
         }
@@ -2943,7 +2943,7 @@ namespace BeastTribesFixesMod
             foreach (BeastBodyRig rig in _activeRigs)
             {
                 if (rig == null) continue;
-                if (!rig.IsDigigradeActive && !rig.HideHumanBodyBundle) continue;
+                if (!rig.IsDigitigradeActive && !rig.HideHumanBodyBundle) continue;
                 Humanoid host = rig.Host;
                 if (host == null) continue;
                 VisEquipment vis = host.m_visEquipment;

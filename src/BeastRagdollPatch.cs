@@ -85,10 +85,10 @@ namespace BeastTribesFixesMod
             // variant uses the female prefab as its reference.
             if (variantKey.StartsWith("dragon_", StringComparison.Ordinal))
             {
-                GameObject solidRef = null;
+                GameObject wingSource = null;
                 if (variantKey == "dragon_M")
-                    BeastBodyPatch.TryGetVariantAssets("dragon_F", out solidRef, out _, out _);
-                DragonWingMesh.AttachIfMissing(bundleInstance, solidRef);
+                    BeastBodyPatch.TryGetVariantAssets("dragon_F", out wingSource, out _, out _);
+                DragonWingMesh.AttachIfMissing(bundleInstance, wingSource);
             }
 
             foreach (var a in bundleInstance.GetComponentsInChildren<Animator>(true)) a.enabled = false;
@@ -114,8 +114,8 @@ namespace BeastTribesFixesMod
                 }
                 if (!bindRotByName.TryGetValue(rt.name, out var bindRotWorld))
                     bindRotWorld = rt.rotation;
-                Quaternion bundleBindRotWorld = bundleBind.TryGetValue(bt, out var btInvM)
-                    ? btInvM.rotation : bt.rotation;
+                Quaternion bundleBindRotWorld = bundleBind.TryGetValue(bt, out var btBindWorld)
+                    ? btBindWorld.rotation : bt.rotation;
 
                 pairs.Add(new BeastBodyPatch.BonePair
                 {

@@ -314,7 +314,7 @@ namespace BeastTribesFixesMod
         private static void Configure(DynamicBone solver, Transform root, ChainConfig cfg, List<ColliderBinding> colliders)
         {
             var ownScale = Mathf.Max(Mathf.Abs(root.lossyScale.x), 1e-5f);
-            var unity = ReferenceScale.Value / ownScale;
+            var unitScale = ReferenceScale.Value / ownScale;
             var shape = cfg.GradientShape.Value;
             solver.m_Root = root;
             solver.m_UpdateRate = UpdateRate.Value;
@@ -324,9 +324,9 @@ namespace BeastTribesFixesMod
             solver.m_Stiffness = cfg.Stiffness.Value / Pct;
             solver.m_Inert = cfg.Inert.Value / Pct;
             solver.m_EndLength = cfg.EndLength.Value / Pct;
-            solver.m_Radius = cfg.Radius.Value / UiScale * unity;
+            solver.m_Radius = cfg.Radius.Value / UiScale * unitScale;
             solver.m_Gravity = Vector3.zero;
-            solver.m_Force = new Vector3(0f, cfg.ForceY.Value / UiScale * unity, 0f);
+            solver.m_Force = new Vector3(0f, cfg.ForceY.Value / UiScale * unitScale, 0f);
             // Dynamic Bone's own base/end gradients: the chain's base keeps the
             // configured value and the tail tip is eased towards the *AtTip share,
             // so a firm base can carry a free-swinging tip.
@@ -363,7 +363,7 @@ namespace BeastTribesFixesMod
                 }
 
                 // 1) body colliders first - the tail chains need them
-                var hips = bound.Colliders;
+                var bodyColliders = bound.Colliders;
                 var colliderReport = new List<string>();
                 if (AddColliders.Value)
                     foreach (var (hostName, towardName, radius, height, y) in ColliderLayout)
@@ -374,7 +374,7 @@ namespace BeastTribesFixesMod
                         go.transform.SetParent(bundleInstance.transform, worldPositionStays: false);
                         var col = go.AddComponent<DynamicBoneCollider>();
                         var binding = new ColliderBinding { Host = host, Toward = toward, Label = hostName, Collider = col };
-                        hips.Add(binding);
+                        bodyColliders.Add(binding);
                         binding.Sync();
 
                         var r = hostName == "Hips" ? HipColliderRadius.Value : radius;
@@ -389,7 +389,7 @@ namespace BeastTribesFixesMod
                 // 2) tail / ear chains. Matching chains are attached independently:
                 // missing ears must not prevent a valid wing hierarchy from loading.
                 var chainReport = new List<string>();
-                int tails = AttachChains(bound, transforms, byClean, TailRoots.Value, TailName, Tail, hips, chainReport, "tail");
+                int tails = AttachChains(bound, transforms, byClean, TailRoots.Value, TailName, Tail, bodyColliders, chainReport, "tail");
                 int ears = AttachChains(bound, transforms, byClean, EarRoots.Value, EarName, Ear, new List<ColliderBinding>(), chainReport, "ear");
                 // Wings are dragon-only and get no colliders (body collisions at
                 // wingspan range scatter the wings into an implausible spread).
@@ -418,7 +418,7 @@ namespace BeastTribesFixesMod
                     }
                     else
                     {
-                        Plugin.Log.LogInfo($"[TailPhysics] '{bound.Species}' ({bound.Sex}): {tails} tail chain(s), {ears} ear chain(s), {wings} wing chain(s), {hips.Count} collider(s) on [{string.Join(", ", colliderReport)}]. Chains: {string.Join("; ", chainReport)}");
+                        Plugin.Log.LogInfo($"[TailPhysics] '{bound.Species}' ({bound.Sex}): {tails} tail chain(s), {ears} ear chain(s), {wings} wing chain(s), {bodyColliders.Count} collider(s) on [{string.Join(", ", colliderReport)}]. Chains: {string.Join("; ", chainReport)}");
                     }
                 }
             }

@@ -234,7 +234,7 @@ namespace BeastTribesFixesMod
             //    world entry, so (1)+(2) both miss. Read the name from
             //    FejdStartup's selected-profile slot so the main-menu race card
             //    and preview BodyItem both resolve to the chosen profile.
-            string fromProfile = TryGetFejdstartupProfileName();
+            string fromProfile = TryGetFejdStartupProfileName();
             if (!string.IsNullOrEmpty(fromProfile)) return fromProfile;
 
             // 4. Literal last-resort — the Unity GameObject name.
@@ -247,7 +247,7 @@ namespace BeastTribesFixesMod
         /// Safe to call any time: returns "" when not on the main menu, when
         /// the profile list is empty, or when the index is out of range.
         /// </summary>
-        private static string TryGetFejdstartupProfileName()
+        private static string TryGetFejdStartupProfileName()
         {
             try
             {

@@ -786,7 +786,7 @@ namespace BeastTribesFixesMod
                 return;
 
             Text text = state.Hud.GetComponent<Text>();
-            float horizontal = player.m_body.linearVelocity.magnitude;
+            float speed = player.m_body.linearVelocity.magnitude;
             float altitude = player.transform.position.y - player.GetLiquidLevel();
             if (altitude > 10030f) altitude -= 10030f;
             var eulerAngles = player.transform.rotation.eulerAngles;
@@ -795,7 +795,7 @@ namespace BeastTribesFixesMod
             bool autoFly = DragonStates.TryGetValue(player, out DragonState flightState) && flightState.AutoFly;
 
             text.text = 
-                $"{Loc.T("btfix_flight_speed")}:\t{Colored(horizontal, "m/s", horizontal > 20f ? "red" : (horizontal > DragonFlightSlowSpeed ? "orange" : "green"))}\n" +
+                $"{Loc.T("btfix_flight_speed")}:\t{Colored(speed, "m/s", speed > 20f ? "red" : (speed > DragonFlightSlowSpeed ? "orange" : "green"))}\n" +
                 $"{Loc.T("btfix_flight_altitude")}:\t{Colored(altitude, "m", altitude > 20f ? "green" : (altitude > DragonFlightSlowSpeed ? "orange" : "red"))}\n" +
                 $"{Loc.T("btfix_flight_auto")}:\t{(autoFly ? "<color=green>" + Loc.T("btfix_flight_yes") : "<color=red>" + Loc.T("btfix_flight_no"))}</color>" +
                 $"\n{Loc.T("btfix_flight_heading")}:\t{eulerAngles.y:F1}°\n{Loc.T("btfix_flight_pitch")}:\t{pitch:F1}°\n{Loc.T("btfix_flight_roll")}:\t{eulerAngles.z:F1}°";

@@ -22,14 +22,14 @@ namespace BeastTribesFixesMod
 
         private static int Hash(string str)
         {
-            int seed = 5381; int seed2 = seed;
+            int even = 5381; int odd = even;
             for (int i = 0; i < str.Length && str[i] != '\0'; i += 2)
             {
-                seed  = ((seed << 5) + seed) ^ str[i];
+                even = ((even << 5) + even) ^ str[i];
                 if (i == str.Length - 1 || str[i + 1] == '\0') break;
-                seed2 = ((seed2 << 5) + seed2) ^ str[i + 1];
+                odd  = ((odd << 5) + odd) ^ str[i + 1];
             }
-            return seed + (seed2 * 1566083941);
+            return even + (odd * 1566083941);
         }
 
         internal static void Push(Humanoid player, Vector3 hairOffset, Vector3 helmOffset,

@@ -29,7 +29,7 @@ namespace BeastTribesFixesMod
         public bool PostSyncLogged;
         public bool VisibleRenderersLogged;
         public bool VerboseSetupLogged;
-        public bool IsDigigradeActive;
+        public bool IsDigitigradeActive;
         public bool HideHumanBodyBundle;
 
         private void Awake() => BeastBodyPatch._activeRigs.Add(this);
@@ -77,7 +77,7 @@ namespace BeastTribesFixesMod
         public static void Postfix(VisEquipment __instance)
         {
             var rig = __instance.GetComponent<BeastBodyRig>();
-            if (rig == null || (!rig.IsDigigradeActive && !rig.HideHumanBodyBundle))
+            if (rig == null || (!rig.IsDigitigradeActive && !rig.HideHumanBodyBundle))
                 return;
             BeastBodyPatch.SetHumanBodyOverlaysHidden(__instance, rig, true);
         }

@@ -65,10 +65,10 @@ namespace BeastTribesFixesMod
             var bindPoses = new Matrix4x4[boneSet.Length];
             for (int i = 0; i < boneSet.Length; i++)
             {
-                Matrix4x4 bindToWingSpace = bundlePoses.TryGetValue(boneSet[i], out var authored)
+                Matrix4x4 boneToWorld = bundlePoses.TryGetValue(boneSet[i], out var authored)
                     ? authored
                     : boneSet[i].localToWorldMatrix;
-                bindPoses[i] = bindToWingSpace.inverse * host.transform.localToWorldMatrix;
+                bindPoses[i] = boneToWorld.inverse * host.transform.localToWorldMatrix;
             }
             mesh.bindposes = bindPoses;
             renderer.sharedMesh = mesh;

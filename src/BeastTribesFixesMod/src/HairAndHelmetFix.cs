@@ -271,7 +271,7 @@ namespace BeastTribesFixesMod
                 return;
             }
             var prevMain = new Vector3(HelmX.Value, HelmY.Value, HelmZ.Value);
-            string oldNormalised = CurrentHelmet.Value;
+            string oldCurrentHelmet = CurrentHelmet.Value;
             float x = 0f, y = 0f, z = 0f;
             _syncing = true;
             try
@@ -299,7 +299,7 @@ namespace BeastTribesFixesMod
                 _syncing = false;
             }
             HairOffsetDiag.OnKeySwitch(host, "helmet", oldKey, newKey, species, item, itemHash,
-                prevMain, new Vector3(x, y, z), oldNormalised);
+                prevMain, new Vector3(x, y, z), oldCurrentHelmet);
         }
 
         // --- Per-frame entry points ---
@@ -694,10 +694,10 @@ namespace BeastTribesFixesMod
             }
             Transform parent = state.Joint.parent;
             Transform parentTarget = BeastBodyPatch.TryGetBundleBone(state.Host, parent) ?? parent;
-            Vector3 parallelPosition = parent.InverseTransformPoint(
+            Vector3 positionInParent = parent.InverseTransformPoint(
                 state.Joint.TransformPoint(state.Position));
             item.SetPositionAndRotation(
-                parentTarget.TransformPoint(parallelPosition + state.Offset),
+                parentTarget.TransformPoint(positionInParent + state.Offset),
                 parentTarget.rotation * Quaternion.Inverse(parent.rotation) *
                     state.Joint.rotation * state.Rotation);
             _lastAppliedOffset[item] = item.localPosition - state.Position;

@@ -215,17 +215,17 @@ namespace BeastTribesFixesMod
                 // mask actually encodes R/G regions or is flat.
                 try
                 {
-                    RenderTexture rt1 = RenderTexture.GetTemporary(
+                    RenderTexture rt = RenderTexture.GetTemporary(
                         PlacementMask.width, PlacementMask.height, 0, RenderTextureFormat.ARGB32);
-                    rt1.filterMode = FilterMode.Point; // exact 1:1 copy
-                    Graphics.Blit(PlacementMask, rt1);
+                    rt.filterMode = FilterMode.Point; // exact 1:1 copy
+                    Graphics.Blit(PlacementMask, rt);
                     RenderTexture prev = RenderTexture.active;
-                    RenderTexture.active = rt1;
-                    Texture2D cpu = new Texture2D(rt1.width, rt1.height, TextureFormat.RGBA32, false);
-                    cpu.ReadPixels(new Rect(0, 0, rt1.width, rt1.height), 0, 0);
+                    RenderTexture.active = rt;
+                    Texture2D cpu = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
+                    cpu.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
                     cpu.Apply();
                     RenderTexture.active = prev;
-                    RenderTexture.ReleaseTemporary(rt1);
+                    RenderTexture.ReleaseTemporary(rt);
 
                     Color32[] px = cpu.GetPixels32();
                     int total = px.Length;
@@ -274,7 +274,7 @@ namespace BeastTribesFixesMod
         /// <paramref name="stem"/> + suffix, <paramref name="stem"/> + "_n" + suffix and
         /// <paramref name="stem"/> + "_m" + suffix. Any subset may be missing.
         /// </summary>
-        private static TextureTriple LoadTexturePair(AssetBundle bundle, string stem, string suffix)
+        private static TextureTriple LoadTextureTriple(AssetBundle bundle, string stem, string suffix)
         {
             string diffuse = stem + suffix;
             string normal = stem + "_n" + suffix;
@@ -347,22 +347,22 @@ namespace BeastTribesFixesMod
         /// </summary>
         private static void RegisterBeastArmorSet(AssetBundle bundle, string setName)
         {
-            var diffuseTriple       = LoadTexturePair(bundle, setName, "_beast");
-            var diffuseTripleF      = LoadTexturePair(bundle, setName, "_beast_f");
-            var diffuseTripleM      = LoadTexturePair(bundle, setName, "_beast_m");
+            var setTextures      = LoadTextureTriple(bundle, setName, "_beast");
+            var setTexturesF     = LoadTextureTriple(bundle, setName, "_beast_f");
+            var setTexturesM     = LoadTextureTriple(bundle, setName, "_beast_m");
 
             string charName      = setName + "CharTexture";
-            var charTexLoose     = LoadTexturePair(bundle, charName, "_beast");
-            var charTexLooseF    = LoadTexturePair(bundle, charName, "_beast_f");
-            var charTexLooseM    = LoadTexturePair(bundle, charName, "_beast_m");
+            var charTexLoose     = LoadTextureTriple(bundle, charName, "_beast");
+            var charTexLooseF    = LoadTextureTriple(bundle, charName, "_beast_f");
+            var charTexLooseM    = LoadTextureTriple(bundle, charName, "_beast_m");
 
             // Walk the three variant root GameObjects:
             //   <Set>_beast_F  → female meshes
             //   <Set>_beast_M  → male meshes
             //   <Set>_beast    → unsuffixed meshes
-            var meshesF      = CollectMeshesFromParent(bundle, setName + "_beast_F",        diffuseTripleF.Diffuse ?? diffuseTriple.Diffuse, diffuseTripleF.Normal ?? diffuseTriple.Normal, diffuseTripleF.Metallic ?? diffuseTriple.Metallic);
-            var meshesM      = CollectMeshesFromParent(bundle, setName + "_beast_M",        diffuseTripleM.Diffuse ?? diffuseTriple.Diffuse, diffuseTripleM.Normal ?? diffuseTriple.Normal, diffuseTripleM.Metallic ?? diffuseTriple.Metallic);
-            var meshesAny    = CollectMeshesFromParent(bundle, setName + "_beast",           diffuseTriple.Diffuse,  diffuseTriple.Normal,  diffuseTriple.Metallic);
+            var meshesF      = CollectMeshesFromParent(bundle, setName + "_beast_F",        setTexturesF.Diffuse ?? setTextures.Diffuse, setTexturesF.Normal ?? setTextures.Normal, setTexturesF.Metallic ?? setTextures.Metallic);
+            var meshesM      = CollectMeshesFromParent(bundle, setName + "_beast_M",        setTexturesM.Diffuse ?? setTextures.Diffuse, setTexturesM.Normal ?? setTextures.Normal, setTexturesM.Metallic ?? setTextures.Metallic);
+            var meshesAny    = CollectMeshesFromParent(bundle, setName + "_beast",           setTextures.Diffuse,  setTextures.Normal,  setTextures.Metallic);
 
             // Build one ArmorEntry per piece name found across all variants. The piece
             // name is the mesh asset name with its variant suffix stripped.
@@ -717,25 +717,25 @@ namespace BeastTribesFixesMod
 
             foreach (GameObject attachGO in attachGOs)
             {
-                SkinnedMeshRenderer[] iSmrs = attachGO.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+                SkinnedMeshRenderer[] attachSmrs = attachGO.GetComponentsInChildren<SkinnedMeshRenderer>(true);
                 int attachId = attachGO.GetInstanceID();
                 if (_loggedAttachIds.Add(attachId))
                 {
                     Plugin.Log.LogInfo(
-                        $"[ArmorFixPatch] {slotTag} attach_skin '{attachGO.name}' (id={attachId}) has {iSmrs.Length} SMR(s):");
-                    foreach (SkinnedMeshRenderer iS in iSmrs)
+                        $"[ArmorFixPatch] {slotTag} attach_skin '{attachGO.name}' (id={attachId}) has {attachSmrs.Length} SMR(s):");
+                    foreach (SkinnedMeshRenderer attachSmr in attachSmrs)
                     {
-                        if (iS == null) { Plugin.Log.LogInfo("  · (null SMR)"); continue; }
+                        if (attachSmr == null) { Plugin.Log.LogInfo("  · (null SMR)"); continue; }
                         Plugin.Log.LogInfo(
-                            $"  · gameObject='{iS.gameObject.name}' " +
-                            $"active={iS.gameObject.activeInHierarchy} " +
-                            $"enabled={iS.enabled} " +
-                            $"mesh='{(iS.sharedMesh != null ? iS.sharedMesh.name : "<null>")}' " +
-                            $"bones={(iS.bones?.Length ?? -1)}");
+                            $"  · gameObject='{attachSmr.gameObject.name}' " +
+                            $"active={attachSmr.gameObject.activeInHierarchy} " +
+                            $"enabled={attachSmr.enabled} " +
+                            $"mesh='{(attachSmr.sharedMesh != null ? attachSmr.sharedMesh.name : "<null>")}' " +
+                            $"bones={(attachSmr.bones?.Length ?? -1)}");
                     }
                 }
 
-                foreach (SkinnedMeshRenderer smr in iSmrs)
+                foreach (SkinnedMeshRenderer smr in attachSmrs)
                 {
                     if (smr == null) continue;
 
@@ -1016,7 +1016,7 @@ namespace BeastTribesFixesMod
                                 }
                             }
                             // The material of an earlier swap is ours: it goes with it.
-                            if (_originalSmrState.TryGetValue(smrId, out OriginalSmrState swappedSt) && smr.sharedMaterial != swappedSt.Material)
+                            if (_originalSmrState.TryGetValue(smrId, out OriginalSmrState originalState) && smr.sharedMaterial != originalState.Material)
                                 UnityEngine.Object.Destroy(smr.sharedMaterial);
                             smr.sharedMaterial = armorMat;
                         }
