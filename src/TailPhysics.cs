@@ -261,7 +261,7 @@ namespace BeastTribesFixesMod
 
         private static ChainConfig BindChain(ConfigFile config, string section, float damping, float elasticity,
             float stiffness, float inert, float gravity, float endLength = 50f,
-            float dampingTip = 100, float elasticityTip = 100, float stiffnessTip = 100, float inertTip = 100)
+            float dampingTip = Pct, float elasticityTip = Pct, float stiffnessTip = Pct, float inertTip = Pct)
         {
             int order = 50;
             ConfigEntry<float> F(string name, float def, string desc, float min, float max) =>

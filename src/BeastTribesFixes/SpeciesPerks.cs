@@ -180,7 +180,7 @@ namespace BeastTribesFixesMod
                 if (!TryResolve(player, _foxes, out string species, out float level, out bool disabled))
                     return;
 
-                SkillsManager.Raise(player, species, 1f);
+                SkillsManager.Raise(player, species, SkillsManager.IncreaseOneShot);
 
                 if (disabled)
                     return;
@@ -205,7 +205,7 @@ namespace BeastTribesFixesMod
                 if (!TryResolve(__instance, _stealthers, out string species, out float level, out bool disabled))
                     return;
                 if (__instance.IsSneaking())
-                    SkillsManager.Raise(__instance, species, 0.01f);
+                    SkillsManager.Raise(__instance, species, SkillsManager.IncreaseFrequent);
 
                 if (disabled)
                     return;
@@ -240,7 +240,7 @@ namespace BeastTribesFixesMod
 
                 Rigidbody body = __instance.m_body;
                 if (body != null && body.linearVelocity.magnitude > 6f)
-                    SkillsManager.Raise(__instance, species, 0.01f);
+                    SkillsManager.Raise(__instance, species, SkillsManager.IncreaseFrequent);
 
                 if (disabled)
                 {
@@ -275,7 +275,7 @@ namespace BeastTribesFixesMod
                     return;
                 }
 
-                SkillsManager.Raise(player, species, 0.1f);
+                SkillsManager.Raise(player, species, SkillsManager.IncreaseIntermittent);
 
                 if (disabled)
                 {
@@ -454,7 +454,7 @@ namespace BeastTribesFixesMod
 
                             if (flap)
                             {
-                                SkillsManager.Raise(player, species, 0.1f);
+                                SkillsManager.Raise(player, species, SkillsManager.IncreaseIntermittent);
                                 player.m_fallTimer = 0f;
                                 state.FlapTimer = 0f;
                                 if (!backward)
@@ -795,7 +795,7 @@ namespace BeastTribesFixesMod
             bool autoFly = DragonStates.TryGetValue(player, out DragonState flightState) && flightState.AutoFly;
 
             text.text = 
-                $"{Loc.T("btfix_flight_speed")}:\t{Colored(speed, "m/s", speed > 20f ? "red" : (speed > DragonFlightSlowSpeed ? "orange" : "green"))}\n" +
+                $"{Loc.T("btfix_flight_speed")}:\t{Colored(speed, "m/s", speed > DragonFlightFastSpeed ? "red" : (speed > DragonFlightSlowSpeed ? "orange" : "green"))}\n" +
                 $"{Loc.T("btfix_flight_altitude")}:\t{Colored(altitude, "m", altitude > 20f ? "green" : (altitude > DragonFlightSlowSpeed ? "orange" : "red"))}\n" +
                 $"{Loc.T("btfix_flight_auto")}:\t{(autoFly ? "<color=green>" + Loc.T("btfix_flight_yes") : "<color=red>" + Loc.T("btfix_flight_no"))}</color>" +
                 $"\n{Loc.T("btfix_flight_heading")}:\t{eulerAngles.y:F1}°\n{Loc.T("btfix_flight_pitch")}:\t{pitch:F1}°\n{Loc.T("btfix_flight_roll")}:\t{eulerAngles.z:F1}°";
@@ -893,9 +893,9 @@ namespace BeastTribesFixesMod
                 if (owner)
                 {
                     if (ZInput.GetButton("Crouch") || ZInput.GetButton("JoyCrouch"))
-                        depth += 2.5f * dt;
+                        depth += DiveDepthSpeed * dt;
                     else if (ZInput.GetButton("Jump") || ZInput.GetButton("JoyJump"))
-                        depth -= 2.5f * dt;
+                        depth -= DiveDepthSpeed * dt;
                 }
                 if (!player.HaveStamina(0f))
                     depth = LizardSurfaceDepth;
@@ -933,7 +933,7 @@ namespace BeastTribesFixesMod
 
                 bool submerged = IsSubmerged(__instance);
                 if (submerged)
-                    SkillsManager.Raise(__instance, species, 0.01f * dt / 0.02f);
+                    SkillsManager.Raise(__instance, species, SkillsManager.IncreaseFrequent * dt / 0.02f);
 
                 if (disabled)
                 {

@@ -8,19 +8,22 @@ namespace BeastTribesFixesMod
             {
                 case "BTfox01":
                 case "BTfox02":
-                    return Loc.F("btfix_race_bonus_jump", 0f, 2f);
+                    return Loc.F("btfix_race_bonus_jump", SpeciesPerks.JumpBoostMin, SpeciesPerks.JumpBoostMax);
                 case "BTwolf01":
-                    return Loc.F("btfix_race_bonus_strength", 2f, 5f);
+                    return Loc.F("btfix_race_bonus_strength", SpeciesPerks.MeleeMinSkill, SpeciesPerks.MeleeMaxSkill);
                 case "BTlizard01":
-                    return Loc.F("btfix_race_bonus_diving", 2.5f, 0.625f, 5f, 25f, 2f, 4f);
+                    return Loc.F("btfix_race_bonus_diving", SpeciesPerks.DiveDrainMinSkill, SpeciesPerks.DiveDrainMaxSkill,
+                        SpeciesPerks.SurfaceRecoveryMinSkill, SpeciesPerks.SurfaceRecoveryMaxSkill, SpeciesPerks.LizardSwimSpeed, SpeciesPerks.LizardFastSwimSpeed);
                 case "dragon":
-                    return Loc.F("btfix_race_bonus_flight", 10f, 20f, 10f, 3f);
+                    return Loc.F("btfix_race_bonus_flight", SpeciesPerks.DragonFlightSlowSpeed, SpeciesPerks.DragonFlightFastSpeed,
+                        SpeciesPerks.DragonFlapCostLowSkill, SpeciesPerks.DragonFlapCostHighSkill);
                 case "BTleopard01":
                 case "BTleopard02":
-                    return Loc.F("btfix_race_bonus_sprint", 8f, 2f);
+                    return Loc.F("btfix_race_bonus_sprint", SpeciesPerks.SprintDrainMinSkill, SpeciesPerks.SprintDrainMaxSkill);
                 case "BTlynx01":
                 case "BTleopard03":
-                    return Loc.F("btfix_race_bonus_stealth", 20f, 5f, 0.8f, 0.2f);
+                    return Loc.F("btfix_race_bonus_stealth", SpeciesPerks.NoiseCapMinSkill, SpeciesPerks.NoiseCapMaxSkill,
+                        SpeciesPerks.StealthCapMinSkill, SpeciesPerks.StealthCapMaxSkill);
                 case "BTnone":
                 case "":
                     return Loc.T("btfix_race_bonus_human");
