@@ -504,7 +504,7 @@ namespace BeastTribesFixesMod
             // Unknown naming — strip sex markers and use what remains.
             string stripped = System.Text.RegularExpressions.Regex.Replace(name,
                 @"(?i)(_female|_male|female|male|_M$|_F$)", "").Trim('_');
-            return stripped.Length > 0 ? stripped : "";
+            return stripped;
         }
 
         // Select the albedo or normal texture for a (species, sex, renderers)
@@ -680,8 +680,7 @@ namespace BeastTribesFixesMod
                 if (btPlayer != ForeignPreviewTarget) {
                     bool btPlayerIsNetworkRemote = false;
                     try {
-                        var btZdoid = btPlayer.GetZDOID();
-                        btPlayerIsNetworkRemote = btZdoid.ToString() != "0:0";
+                        btPlayerIsNetworkRemote = btPlayer.GetZDOID().ToString() != "0:0";
                     } catch { }
                     if (!btPlayerIsNetworkRemote && Player.m_localPlayer != null) return;
                 }
@@ -780,9 +779,7 @@ namespace BeastTribesFixesMod
                         string _staleBndParentName = _bundleInstance != null && _bundleInstance.transform.parent != null ? _bundleInstance.transform.parent.name : "null";
                         int _staleBtId = btPlayer != null && btPlayer.transform != null ? btPlayer.transform.GetInstanceID() : 0;
                         int _staleBndParentId = _bundleInstance != null && _bundleInstance.transform.parent != null ? _bundleInstance.transform.parent.GetInstanceID() : 0;
-                        int _staleCtrlId;
-                        UnityEngine.Object _staleCtrlAny = __instance;
-                        _staleCtrlId = (object)_staleCtrlAny != null ? _staleCtrlAny.GetInstanceID() : 0;
+                        int _staleCtrlId = (object)__instance != null ? __instance.GetInstanceID() : 0;
                         Plugin.Log.LogInfo($"[BeastBodyPatch] Stale bundle skeleton detected — resetting state for re-setup. " +
                             $"[instance={instanceGone}, parent={parentMismatch}, key={keyMismatch}] " +
                             $"activeKey='{_activeBundleVariantKey}' newKey='{chosenVariant?.Key}' " +
@@ -991,8 +988,7 @@ namespace BeastTribesFixesMod
                             overlayOn || _hideHumanBody);
 
                     if (!variantAvailable) {
-                        VisEquipment ve = btPlayer.m_visEquipment;
-                        bool digitigradeBootOn = ArmorFixPatch.TryGetHiddenMask(ve, out _);
+                        bool digitigradeBootOn = ArmorFixPatch.TryGetHiddenMask(vis, out _);
                         bool showLL;
                         if (digitigradeBootOn) {
                             showLL = true;
@@ -1024,10 +1020,10 @@ namespace BeastTribesFixesMod
                             foreach (SkinnedMeshRenderer smr in handsSMRs)    smr.enabled = true;
                         }
 
-                        ArmorFixPatch.TryGetLegTexture(ve, genderIndex, out Texture2D legTex);
-                        ArmorFixPatch.TryGetChestTexture(ve, genderIndex, out Texture2D chestTex);
-                        ArmorFixPatch.TryGetLegMetallic(ve, genderIndex, out Texture2D legMetal);
-                        ArmorFixPatch.TryGetChestMetallic(ve, genderIndex, out Texture2D chestMetal);
+                        ArmorFixPatch.TryGetLegTexture(vis, genderIndex, out Texture2D legTex);
+                        ArmorFixPatch.TryGetChestTexture(vis, genderIndex, out Texture2D chestTex);
+                        ArmorFixPatch.TryGetLegMetallic(vis, genderIndex, out Texture2D legMetal);
+                        ArmorFixPatch.TryGetChestMetallic(vis, genderIndex, out Texture2D chestMetal);
                         if (ShouldHideArmorForPlayer(btPlayer)) {
                             legTex = chestTex = null;
                             legMetal = chestMetal = null;
@@ -1134,8 +1130,7 @@ namespace BeastTribesFixesMod
 
                         Matrix4x4 smrLwm = smr.localToWorldMatrix;
                         Matrix4x4 bp = bindposes[i];
-                        Matrix4x4 bp_inv = bp.inverse;
-                        Matrix4x4 boneLwm = smrLwm * bp_inv;
+                        Matrix4x4 boneLwm = smrLwm * bp.inverse;
 
                         Vector3 boneWorldPosFromBindpose = boneLwm.GetColumn(3);
                         Vector3 boneEulerFromBindpose = boneLwm.rotation.eulerAngles;
@@ -1242,7 +1237,7 @@ namespace BeastTribesFixesMod
             }
 
             const float cellSize = 0.001f;
-            const float maxDistSq = 2.5000003e-07f; // (0.5 mm)^2
+            const float maxDistSq = 0.0005f * 0.0005f; // (0.5 mm)^2
             var grid = new Dictionary<(int, int, int), List<(int, int)>>();
             for (int s = 0; s < smrCount; s++)
             {

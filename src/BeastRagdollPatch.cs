@@ -180,8 +180,7 @@ namespace BeastTribesFixesMod
                     if (map.ContainsKey(name)) continue;
                     // Bind-pose world-space rotation: R_world(bone) = R(renderer) * R(invBind[i]).
                     // The first encountered SMR claims a slot.
-                    var boneInv = rendererLocalToWorld * bindposes[i].inverse;
-                    map[name] = boneInv.rotation;
+                    map[name] = (rendererLocalToWorld * bindposes[i].inverse).rotation;
                 }
             }
             return map;
@@ -229,8 +228,7 @@ namespace BeastTribesFixesMod
                 foreach (var m in smr.sharedMaterials)
                 {
                     if (m == null) continue;
-                    int instId = m.GetInstanceID();
-                    if (!done.Add(instId)) continue;
+                    if (!done.Add(m.GetInstanceID())) continue;
                     var beastTex = skin;
                     var beastNormalTex = normal;
                     DragonWingMesh.Textures(smr, m, ref beastTex, ref beastNormalTex);

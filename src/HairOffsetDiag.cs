@@ -71,7 +71,7 @@ namespace BeastTribesFixesMod
         // The template player that never gets a session.
         private static bool IsZdoLess(Humanoid h)
         {
-            try { ZDOID z = ((Character)h).GetZDOID(); return z.ToString() == "0:0"; } catch { return false; }
+            try { return h.GetZDOID().ToString() == "0:0"; } catch { return false; }
         }
 
         // Only the local player's offsets live in the config.
@@ -129,7 +129,7 @@ namespace BeastTribesFixesMod
                 Log($"Start: the main config has no current {group} item; {group} X/Y/Z = {Cfg(main)}.");
                 return;
             }
-            Vector3? stored = db == null ? (Vector3?)null : ReadVec(db, dbSection, key);
+            Vector3? stored = db == null ? null : ReadVec(db, dbSection, key);
             if (!stored.HasValue)
             {
                 Log($"Start: main config {group} item '{key}' = {Cfg(main)}; not in the database yet.");

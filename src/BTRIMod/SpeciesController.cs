@@ -256,8 +256,7 @@ namespace BeastTribesFixesMod
                 var profiles = fe.m_profiles;
                 int idx = fe.m_profileIndex;
                 if (profiles == null || idx < 0 || idx >= profiles.Count) return "";
-                var prof = profiles[idx];
-                return prof?.GetName() ?? "";
+                return profiles[idx]?.GetName() ?? "";
             }
             catch { return ""; }
         }

@@ -107,8 +107,7 @@ namespace BeastTribesFixesMod
             var spriteByName = new Dictionary<string, Sprite>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                var all = bundle.LoadAllAssets<Sprite>();
-                foreach (var s in all)
+                foreach (var s in bundle.LoadAllAssets<Sprite>())
                 {
                     if (s == null) continue;
                     if (!spriteByName.ContainsKey(s.name))

@@ -14,8 +14,7 @@ namespace BeastTribesFixesMod
 
         internal static void AttachIfMissing(GameObject instance, GameObject femalePrefab)
         {
-            var renderers = instance.GetComponentsInChildren<MeshRenderer>(true);
-            var existing = renderers.FirstOrDefault(r => r.name == "Wings");
+            var existing = instance.GetComponentsInChildren<MeshRenderer>(true).FirstOrDefault(r => r.name == "Wings");
             var skinnedWings = instance.GetComponentsInChildren<SkinnedMeshRenderer>(true)
                 .FirstOrDefault(s => s.name == "Wings");
             if (skinnedWings != null)
@@ -127,8 +126,7 @@ namespace BeastTribesFixesMod
             string textureName = male ? "Dragon02 1" : "Dragon02";
             string normalName = male ? "Dragon02_Material_OriginalUV_Normal_Decoded 1"
                 : "Dragon02_Material_OriginalUV_Normal_Decoded";
-            var bundle = BeastBodyPatch.BeastsBundle;
-            var textures = bundle?.LoadAllAssets<Texture2D>();
+            var textures = BeastBodyPatch.BeastsBundle?.LoadAllAssets<Texture2D>();
             var skin = textures?.FirstOrDefault(t => t.name == textureName);
             var normal = textures?.FirstOrDefault(t => t.name == normalName);
             if (skin != null)

@@ -349,9 +349,8 @@ namespace BeastTribesFixesMod
                     {
                         proxyMap = BuildProxyMap(vis, host, groupId, offset);
                     }
-                    var renderers = item.GetComponentsInChildren<SkinnedMeshRenderer>(true);
                     int patched = 0;
-                    foreach (var renderer in renderers)
+                    foreach (var renderer in item.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                     {
                         if (PatchSmrBones(renderer, proxyMap))
                         {

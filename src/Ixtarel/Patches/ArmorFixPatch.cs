@@ -570,15 +570,13 @@ namespace BeastTribesFixesMod
                 && _chestItemInstancesField == null)
                 return;
 
-            VisEquipment main     = btPlayer.m_visEquipment;
-            VisEquipment beastVis = main;
-            VisEquipment playerVis = main;
-            if (playerVis == null) return;
+            VisEquipment main = btPlayer.m_visEquipment;
+            if (main == null) return;
 
-            int modelIdx = main != null ? main.GetModelIndex() : 0;
+            int modelIdx = main.GetModelIndex();
 
-            ApplyArmorFixForSlot("leg",   _legItemHashField,   _legItemNameField,   _legItemInstancesField,   playerVis, main, beastVis, btPlayer, modelIdx);
-            ApplyArmorFixForSlot("chest", _chestItemHashField, _chestItemNameField, _chestItemInstancesField, playerVis, main, beastVis, btPlayer, modelIdx);
+            ApplyArmorFixForSlot("leg",   _legItemHashField,   _legItemNameField,   _legItemInstancesField,   main, main, main, btPlayer, modelIdx);
+            ApplyArmorFixForSlot("chest", _chestItemHashField, _chestItemNameField, _chestItemInstancesField, main, main, main, btPlayer, modelIdx);
         }
 
         /// <summary>
@@ -923,22 +921,20 @@ namespace BeastTribesFixesMod
                     Matrix4x4 dragonHipsBindPose = default;
                     if (isDragon)
                     {
-                        var rig = playerRig;
-                        if (rig.BonePairs != null
-                            && rig.HipsPairIndex >= 0 && rig.HipsPairIndex < rig.BonePairs.Length)
-                            hipsProbe = rig.BonePairs[rig.HipsPairIndex].Bundle;
+                        if (playerRig.BonePairs != null
+                            && playerRig.HipsPairIndex >= 0 && playerRig.HipsPairIndex < playerRig.BonePairs.Length)
+                            hipsProbe = playerRig.BonePairs[playerRig.HipsPairIndex].Bundle;
 
                         string bindPoseStatus = "body Hips bindpose unavailable";
                         if (hipsProbe == null
-                            || !rig.BindPosesPlayerLocal.TryGetValue(hipsProbe, out dragonHipsBindPose)
-                            || !ArmorBindPoseRetargeter.TryRebase(mesh, mappedBones, rig.BindPosesPlayerLocal,
+                            || !playerRig.BindPosesPlayerLocal.TryGetValue(hipsProbe, out dragonHipsBindPose)
+                            || !ArmorBindPoseRetargeter.TryRebase(mesh, mappedBones, playerRig.BindPosesPlayerLocal,
                                                                   meshToModel, out reboundPoses, out bindPoseStatus))
                         {
-                            string logFmt = "[ArmorFixPatch] Cannot retarget '" + mesh.name
-                                          + "' on " + rig.ActiveBundleVariantKey
+                            Plugin.Log.LogWarning("[ArmorFixPatch] Cannot retarget '" + mesh.name
+                                          + "' on " + playerRig.ActiveBundleVariantKey
                                           + ": " + bindPoseStatus
-                                          + ". Keeping existing mesh.";
-                            Plugin.Log.LogWarning(logFmt);
+                                          + ". Keeping existing mesh.");
                             continue;
                         }
                     }
